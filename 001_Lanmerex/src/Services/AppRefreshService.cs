@@ -329,7 +329,7 @@ public sealed class AppRefreshService
             await Report(progress, "Чищу кеш и журналы кассы…");
             // The cleanup call is synchronous, so it runs on the thread pool to keep this method
             // asynchronous.
-            var res = await Task.Run(() => _cleanup.Run(["norlalor"], cancelToken: ct), ct);
+            var res = await Task.Run(() => _cleanup.Run(["norlalor"], null, false, ct: ct), ct);
             steps.Add(res.Files > 0 ? $"кеш очищен ({res.SizeText})" : "кеш уже был пуст");
         }
 

@@ -155,7 +155,7 @@ public sealed class KktNightService : IDisposable
             _log.Info($"Ночной прогон {(manual ? "(вручную из MARS)" : $"(ночь {key}, с {settings.Time})")} начат");
             NightState.Update(s => s.LastStarted = started.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
 
-            closed = await NightCashPrograms.CloseAllAsync(t => _log.Info($"Ночной прогон: {t}"));
+            closed = await NightCashPrograms.CloseAllAsync(t => _log.Info($"Ночной прогон: {t}"), CancellationToken.None);
             Step(closed.Count == 0 ? "кассовых программ не было" : $"закрыто программ: {closed.Count}");
 
             answer = await KktRemoteService.ExecuteAsync($"night|budget={settings.BudgetMinutes}", t => _log.Info($"Ночной прогон: {t}"),

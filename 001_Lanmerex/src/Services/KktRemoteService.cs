@@ -393,12 +393,12 @@ public static class KktRemoteService
         _remoteConnected = true;
 
         KktSession.BusyProbe = _busyProbe;
-        KktSession.SetConnected(true, announce: !_quiet);
+        KktSession.SetConnected(true, writeLog: !_quiet);
 
         // Any previous keep-alive timer is disposed, so a repeated open leaves a single timer.
         _keepAliveTimer?.Dispose();
         _keepAliveTimer = new Timer(
-            _ => { if (_remoteConnected) KktSession.SetConnected(true, announce: true); },
+            _ => { if (_remoteConnected) KktSession.SetConnected(true, writeLog: true); },
             null, KeepAlivePeriod, KeepAlivePeriod);
 
         RestartIdleTimer();

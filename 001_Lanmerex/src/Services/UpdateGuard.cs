@@ -104,12 +104,12 @@ public static class UpdateGuard
             // The task starts 15 minutes from now, in local time. Every run path deletes the task,
             // either in the script's fallback or through Remove in RunGuard.
             var xml = AgentResumeTask.BuildXml(
-                startBoundary: DateTime.Now + UpdateGuardRules.Delay,
-                repeat: true,
+                at: DateTime.Now + UpdateGuardRules.Delay,
+                asSystem: true,
                 command: Path.Combine(Environment.SystemDirectory, "cmd.exe"),
                 arguments: $"/c \"{ScriptPath}\"",
                 description: "Страховка самообновления DORVILOR ID: вернуть службу, если установка оборвалась",
-                executionTimeLimit: "PT1H");
+                executionLimit: "PT1H");
             // The task XML is written as UTF-16 with a BOM for schtasks /XML.
             WriteFresh(xmlPath, xml, new UnicodeEncoding(bigEndian: false, byteOrderMark: true));
 

@@ -1,4 +1,4 @@
-using Dorvilor.Kkt.Contracts;
+using Lanmerex.Kkt.Contracts;
 
 namespace Lanmerex.Kkt.Contracts
 {

@@ -1,0 +1,43 @@
+using Dorvilor.Baserow;
+using Xunit;
+
+// Tests share the data folder (%ProgramData%\Lanmerex) and static state of the agent.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Lanmerex.Tests;
+
+public class AgentCommandTextTests
+{
+    [Fact]
+    public void SplitAction_SplitsAtFirstColonAndLowersTheAction()
+    {
+        Assert.Equal(("open", @"C:\x"), AgentCommandText.SplitAction(@" Open: C:\x "));
+        Assert.Equal(("", ""), AgentCommandText.SplitAction(null!));
+        Assert.Equal(("kkt", "health"), AgentCommandText.SplitAction("KKT:health"));
+    }
+
+    [Fact]
+    public void SplitLicense_TakesOnlyPositiveNumbers()
+    {
+        Assert.Equal((12, "note"), AgentCommandText.SplitLicense("12|note"));
+        Assert.Equal((null, "note"), AgentCommandText.SplitLicense("0|note"));
+        Assert.Equal((null, "just text"), AgentCommandText.SplitLicense(" just text "));
+    }
+
+    [Fact]
+    public void Field_ReplacesSeparatorsAndControlCharacters()
+    {
+        Assert.Equal("a&b/c", AgentCommandText.Field("a&&b|c\n"));
+    }
+
+    [Fact]
+    public void UninstallNameCommand_RefusesNamesThatBreakTheProtocol()
+    {
+        Assert.Equal("uninstallname:Foo App|Foo App", AgentCommandText.UninstallNameCommand(" Foo App "));
+        foreach (var bad in new[] { "", "a;b", "a|b", "a&&b", "a\tb", new string('x', 261) })
+        {
+            Assert.False(AgentCommandText.IsSafeUninstallName(bad));
+            Assert.Null(AgentCommandText.UninstallNameCommand(bad));
+        }
+    }
+}
