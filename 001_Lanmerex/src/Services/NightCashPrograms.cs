@@ -308,7 +308,7 @@ public static class NightCashPrograms
     }
 
     /// <summary>Полный путь к исполняемому файлу процесса — с минимальными правами доступа.</summary>
-    private static string? TryGetImagePath(int pid)
+    internal static string? TryGetImagePath(int pid)
     {
         // Достаточно права на чтение сведений об образе, без чтения памяти процесса.
         var h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);

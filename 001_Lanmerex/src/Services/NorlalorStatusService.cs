@@ -150,6 +150,13 @@ public sealed class NorlalorStatusService : IDisposable
     /// <summary>Бизнесы, за которыми следим. По умолчанию — «Додо Пицца» и «Дринкит».</summary>
     public IReadOnlySet<int> Businesses { get; set; } = NorlalorBusiness.Both;
 
+    /// <summary>
+    /// Адрес статус-страницы: state.json и config.json берутся от него. По умолчанию — сайт Додо
+    /// (StateUrl/ConfigUrl); NorlalorStatusUrl в appsettings.json рядом с программой его заменяет
+    /// (свой сервер, проверка на 127.0.0.1).
+    /// </summary>
+    public string SiteUrl { get; set; } = ReadSiteUrl();
+
     public IReadOnlyList<NorlalorIncident> Active { get; private set; } = Array.Empty<NorlalorIncident>();
     public DateTime? LastSuccessLocal { get; private set; }
     public string? LastError { get; private set; }
@@ -180,7 +187,7 @@ public sealed class NorlalorStatusService : IDisposable
             // names in these dictionaries. If config.json fails, the whole poll fails.
             await EnsureDictionariesAsync();
 
-            using var doc = await GetJsonAsync(StateUrl);
+            using var doc = await GetJsonAsync(Address(StateUrl));
             if (!doc.RootElement.TryGetProperty("events", out var events) || events.ValueKind != JsonValueKind.Array)
             {
                 // Updated is not raised here, so subscribers keep the previous list.
@@ -305,7 +312,7 @@ public sealed class NorlalorStatusService : IDisposable
         // If config.json has no rootComponents, the count stays at 0 and the config is fetched on
         // every poll.
         if (_components.Count > 0 && DateTime.UtcNow - _dictionariesLoadedUtc < DictionaryTtl) return;
-        using var doc = await GetJsonAsync(ConfigUrl);
+        using var doc = await GetJsonAsync(Address(ConfigUrl));
         _components = ReadDictionary(doc.RootElement, "rootComponents");
         _statuses = ReadDictionary(doc.RootElement, "eventStatuses");
         _severities = ReadDictionary(doc.RootElement, "severityLevels");
@@ -383,6 +390,27 @@ public sealed class NorlalorStatusService : IDisposable
         foreach (var item in list.EnumerateArray())
             if (TryInt(item, out var v) && v == value) return true;
         return false;
+    }
+
+    /// <summary>Тот же файл, что по адресу сайта Додо, но от <see cref="SiteUrl"/>.</summary>
+    private string Address(string defaultUrl) =>
+        SiteUrl.TrimEnd('/') + defaultUrl[defaultUrl.LastIndexOf('/')..];
+
+    private static string ReadSiteUrl()
+    {
+        try
+        {
+            var path = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+            if (File.Exists(path))
+            {
+                using var doc = JsonDocument.Parse(File.ReadAllText(path),
+                    new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+                if (doc.RootElement.TryGetProperty("NorlalorStatusUrl", out var url) && url.GetString() is { Length: > 0 } text)
+                    return text;
+            }
+        }
+        catch { /* настройка необязательна; остаётся сайт Додо */ }
+        return StateUrl[..StateUrl.LastIndexOf('/')];
     }
 
     private async Task<JsonDocument> GetJsonAsync(string url)

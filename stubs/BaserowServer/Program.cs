@@ -1,0 +1,3 @@
+// Stand-in for the Baserow server MARS uses: run it alone, e.g.
+//   dotnet run --project stubs/BaserowServer -- --urls http://127.0.0.1:8765 --config baserow.json
+BaserowServer.StandIn.Build(args).Run();
