@@ -129,7 +129,8 @@ public partial class MainWindow : Window
         await Task.Run(async () =>
         {
             await UpsertIdAsync();
-            _heartbeat = new Timer(_ => _ = HeartbeatAsync(), null, HeartbeatPeriod, HeartbeatPeriod);
+            if (!_cts.IsCancellationRequested)
+                _heartbeat = new Timer(_ => _ = HeartbeatAsync(), null, HeartbeatPeriod, HeartbeatPeriod);
             try
             {
                 if (await AgentUpdate.ReportAfterRestartAsync(_sheets, MarsBridge.AgentVersion) is { } followUp)

@@ -4,8 +4,8 @@ using Xunit;
 namespace Lanmerex.Tests;
 
 /// <summary>
-/// The agent's MARS_Commands poll (MarsBridge) against the Baserow stand-in; kkt rows go through
-/// KktRemoteService to the KKT stand-in module that the test build puts in modules/kkt.
+/// The agent's MARS_Commands poll (MarsBridge) against the Baserow stand-in. kkt rows are not run
+/// here: KktRemoteService always syncs the banner (WPF) when a command ends.
 /// </summary>
 public class AgentPollTests
 {
@@ -30,20 +30,6 @@ public class AgentPollTests
 
     /// <summary>One poll pass, then the answers of every command it started.</summary>
     private static async Task PollAsync() => await Task.WhenAll(await MarsBridge.PollAgentCommandsAsync());
-
-    [Fact(Skip = "KktRemoteService.ExecuteCoreAsync always calls SyncBanner (RemoteWorkBanner) in its finally: PresentationFramework is missing on Linux")]
-    public async Task KktRows_AreClaimedByTheAgent_AndAnsweredByTheModule()
-    {
-        var health = await AddCommandAsync("kkt:health");
-        var unknown = await AddCommandAsync("kkt:nosuch");
-
-        await PollAsync();
-
-        var (mark, answer) = await RowAsync(health);
-        Assert.Equal("seen:agent", mark);
-        Assert.Matches(@"^KKTHEALTH:level=ok\|shift=closed\|kkm_serial=\w+" + Stamp, answer);
-        Assert.Matches("^KKTERR:неизвестная команда ККМ «nosuch»\\. Обновите MARS или агент\\." + Stamp, (await RowAsync(unknown)).Answer);
-    }
 
     [Fact]
     public async Task RowTakenByTheService_IsLeftAlone_AndKktUpdateWithoutUrlIsRefused()

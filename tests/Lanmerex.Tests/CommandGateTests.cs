@@ -18,7 +18,7 @@ public class CommandGateTests
     {
         const string time = "2026-01-02 03:04:05";
         var command = "tweak:sleep:off #" + Guid.NewGuid();
-        File.Delete(KeyPath);
+        if (File.Exists(KeyPath)) File.Delete(KeyPath);
         Assert.False(CommandGate.RequireSigned);
         Assert.True(CommandGate.Check("", time, command).Allow);
 

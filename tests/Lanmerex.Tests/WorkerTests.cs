@@ -1,64 +1,12 @@
-using System.Reflection;
-using Lanmerex.Service;
 using Lanmerex.Services;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using static Lanmerex.Tests.WorkerRun;
 
 namespace Lanmerex.Tests;
 
-/// <summary>The watchdog service in-process, as Program.RunService hosts it, against the Baserow stand-in.</summary>
+/// <summary>The watchdog service's command poll: which rows it takes, and the gate.</summary>
 public class WorkerTests
 {
-    private const string Sheet = "MARS_Commands";
-    private static readonly string KeyPath = Path.Combine(AppPaths.SecureDirectory, "command.key");
-
-    private static string Stamp(TimeSpan ago) => (DateTime.UtcNow - ago).ToString("yyyy-MM-dd HH:mm:ss");
-
-    private static Task<long> AddAsync(string command, string target, string time, string mark = "", string id = "")
-        => BaserowStandIn.AddRowAsync(Sheet, new Dictionary<string, string>
-        {
-            ["Время"] = time, ["Компьютер"] = target, ["Команда"] = command, ["Отметка"] = mark, ["Ответ"] = "", ["ID"] = id,
-        });
-
-    /// <summary>Runs the Worker until every row in <paramref name="answered"/> has an answer (60 s at most).</summary>
-    private static async Task<Dictionary<long, Dictionary<string, string>>> RunWorkerAsync(params long[] answered)
-    {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["CheckIntervalSeconds"] = "3",
-            ["CommandsPollSeconds"] = "10",
-        }).Build();
-        using var worker = new Worker(NullLogger<Worker>.Instance, config);
-        using var stop = new CancellationTokenSource();
-        await worker.StartAsync(stop.Token);
-        try
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (true)
-            {
-                var rows = (await BaserowStandIn.RowsAsync(Sheet)).ToDictionary(r => long.Parse(r["id"]));
-                if (answered.All(id => rows[id]["Ответ"].Length > 0) || DateTime.UtcNow > deadline)
-                    return rows;
-                await Task.Delay(500);
-            }
-        }
-        finally
-        {
-            stop.Cancel();
-            await worker.StopAsync(CancellationToken.None);
-            // The service switched this process to its own busy flag; the agent-side tests after us want the agent's.
-            typeof(AgentJobs).GetField("_ownFlagName", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "agent-busy.flag");
-        }
-    }
-
-    /// <summary>Rows left by earlier tests would be polled too: the sheet starts empty.</summary>
-    private static async Task ClearSheetAsync()
-    {
-        foreach (var row in await BaserowStandIn.RowsAsync(Sheet))
-            await BaserowStandIn.DeleteRowAsync(Sheet, long.Parse(row["id"]));
-    }
-
     private static void AssertAnswered(Dictionary<string, string> row, string start)
     {
         Assert.Equal("seen:svc", row["Отметка"]);
@@ -69,11 +17,11 @@ public class WorkerTests
     [Fact]
     public async Task Poll_AnswersThisMachinesOldPrivilegedRows_LeavesTheRest()
     {
-        await ClearSheetAsync();
-        File.Delete(KeyPath);
+        await ResetAsync();
         var me = Environment.MachineName;
         var old = Stamp(TimeSpan.FromMinutes(1));
         var busyFlag = AppPaths.Flag("kkt-busy.flag");
+        AppPaths.EnsureDataDirectory();
         File.WriteAllText(busyFlag, "test");
         try
         {
@@ -88,10 +36,10 @@ public class WorkerTests
             var seen = await AddAsync("tweak:nosuch:on", me, old, mark: "seen:agent");
             var fresh = await AddAsync("tweak:nosuch:on", me, Stamp(TimeSpan.Zero));
 
-            var rows = await RunWorkerAsync(rename, tweak, timeout, sleep, removeEntry, clean);
+            var rows = await RunAsync(rename, tweak, timeout, sleep, removeEntry, clean);
 
             AssertAnswered(rows[rename], "Rename: некорректное имя");
-            AssertAnswered(rows[tweak], "Ошибка: настройки «nosuch» нет. Доступные: sleep, updates");
+            AssertAnswered(rows[tweak], "Ошибка: настройки «nosuch» нет. Доступные: " + string.Join(", ", TweakService.All.Select(t => t.Id)));
             AssertAnswered(rows[timeout], "Ошибка: ожидалось timeout:");
             AssertAnswered(rows[sleep], "Занято: сон отменён — на машине идёт работа с кассой");
             AssertAnswered(rows[removeEntry], "Removeentry: не указано имя программы");
@@ -111,7 +59,7 @@ public class WorkerTests
     [Fact]
     public async Task Poll_InStrictModeRefusesUnsignedRowsAndRunsSignedOnes()
     {
-        await ClearSheetAsync();
+        await ResetAsync();
         var me = Environment.MachineName;
         var old = Stamp(TimeSpan.FromMinutes(1));
         Directory.CreateDirectory(AppPaths.SecureDirectory);
@@ -122,7 +70,7 @@ public class WorkerTests
             var command = "tweak:nosuch2:on";
             var signed = await AddAsync(command, me, old, mark: CommandGateTests.Sign("worker-test-key", old, command));
 
-            var rows = await RunWorkerAsync(unsigned, signed);
+            var rows = await RunAsync(unsigned, signed);
 
             AssertAnswered(rows[unsigned], "Не выполнена: строгий режим: команда без подписи");
             AssertAnswered(rows[signed], "Ошибка: настройки «nosuch2» нет");

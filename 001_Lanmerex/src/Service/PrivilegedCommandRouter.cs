@@ -18,7 +18,7 @@ public static class PrivilegedCommandRouter
             "sleep" => IsSleepNow(arg) ? PrivilegedKind.SleepNow : PrivilegedKind.Tweak,
             "tweak" => PrivilegedKind.Tweak,
             "diskcheck" => PrivilegedKind.DiskCheck,
-            "clean" or "cleanscan" => PrivilegedKind.Cleanup,
+            _ when Worker.IsCleanupCommand(action) => PrivilegedKind.Cleanup,
             "appupdate" => PrivilegedKind.AppUpdate,
             "timeout" when hasArg => PrivilegedKind.Timeout,
             "schedule" when hasArg => PrivilegedKind.Schedule,

@@ -722,7 +722,7 @@ public sealed class Worker : BackgroundService
     }
 
     /// <summary>Команда очистки: clean или cleanscan.</summary>
-    private static bool IsCleanupCommand(string cmd)
+    internal static bool IsCleanupCommand(string cmd)
     {
         var action = cmd.Split(':', 2)[0].Trim();
 

@@ -428,11 +428,15 @@ public sealed class MarsBridge
                 var tag = requests.Count > 1 ? $"[{i + 1}/{requests.Count}] " : "";
                 try
                 {
-                    var (_, message) = await installer.UninstallAndWaitAsync(keywords, uninstallTitle, text =>
+                    var (outcome, message) = await installer.UninstallAndWaitAsync(keywords, uninstallTitle, text =>
                     {
                         cell.Progress(tag + text);
                         return Task.CompletedTask;
                     });
+                    if (outcome == AppInstallerService.UninstallOutcome.NeedsUser)
+                    {
+                        message += OpenUninstallerForUser(installer, keywords);
+                    }
                     results.Add(message);
                 }
                 catch (Exception ex)
@@ -442,6 +446,24 @@ public sealed class MarsBridge
             }
             return string.Join(" | ", results);
         });
+    }
+
+    /// <summary>Деинсталлятор ждёт человека: агент и так в сеансе пользователя — открывает его окно сам.</summary>
+    private static string OpenUninstallerForUser(AppInstallerService installer, string[] keywords)
+    {
+        try
+        {
+            if (installer.GetUninstallerCommand(keywords) is not { } command)
+            {
+                return " Деинсталлятор не найден — удалите программу вручную по RustDesk.";
+            }
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(command.File, command.Arguments) { UseShellExecute = true })?.Dispose();
+            return " Окно деинсталлятора открыто на экране машины — подтвердите удаление по RustDesk.";
+        }
+        catch (Exception ex)
+        {
+            return $" Открыть окно на экране не удалось ({ex.Message}). Удалите программу вручную по RustDesk.";
+        }
     }
 
     /// <summary>
