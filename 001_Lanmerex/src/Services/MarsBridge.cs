@@ -8,7 +8,7 @@ namespace Lanmerex.Services;
 /// <c>clean:&lt;цель;цель…&gt;[|age=&lt;отбор&gt;]</c> и <c>cleanscan:</c> так же
 /// (цели — CleanupService, без целей — цели по умолчанию; отбор — CleanupService.ParseAge).
 /// </summary>
-public sealed class MarsBridge
+public static class MarsBridge
 {
     /// <summary>
     /// Версия продукта этого exe. Берётся из атрибутов сборки без чтения файла: --update-guard
