@@ -61,7 +61,6 @@ public static class StandIn
             t.Rows.Add(row);
             return Results.Json(row);
         }));
-        rows.MapGet("/{row:long}/", (long table, long row) => WithRow(table, row, (_, r) => Results.Json(r)));
         rows.MapPatch("/{row:long}/", (long table, long row, JsonObject body) => WithRow(table, row, (_, r) =>
         {
             Set(r, body);

@@ -9,30 +9,21 @@ namespace Lanmerex.Tests;
 public class AgentCommandTextTests
 {
     [Fact]
-    public void SplitAction_SplitsAtFirstColonAndLowersTheAction()
+    public void ParsingRules_SplitActionLicenseFieldAndUninstallName()
     {
+        // SplitAction: at the first colon, the action trimmed and lowered.
         Assert.Equal(("open", @"C:\x"), AgentCommandText.SplitAction(@" Open: C:\x "));
         Assert.Equal(("", ""), AgentCommandText.SplitAction(null!));
-        Assert.Equal(("kkt", "health"), AgentCommandText.SplitAction("KKT:health"));
-    }
 
-    [Fact]
-    public void SplitLicense_TakesOnlyPositiveNumbers()
-    {
+        // SplitLicense: only a positive number is a licence.
         Assert.Equal((12, "note"), AgentCommandText.SplitLicense("12|note"));
         Assert.Equal((null, "note"), AgentCommandText.SplitLicense("0|note"));
         Assert.Equal((null, "just text"), AgentCommandText.SplitLicense(" just text "));
-    }
 
-    [Fact]
-    public void Field_ReplacesSeparatorsAndControlCharacters()
-    {
+        // Field: separators and control characters replaced.
         Assert.Equal("a&b/c", AgentCommandText.Field("a&&b|c\n"));
-    }
 
-    [Fact]
-    public void UninstallNameCommand_RefusesNamesThatBreakTheProtocol()
-    {
+        // UninstallNameCommand: refuses names that break the protocol.
         Assert.Equal("uninstallname:Foo App|Foo App", AgentCommandText.UninstallNameCommand(" Foo App "));
         foreach (var bad in new[] { "", "a;b", "a|b", "a&&b", "a\tb", new string('x', 261) })
         {

@@ -11,8 +11,6 @@ public class AgentPollTests
 {
     private const string Stamp = @" \(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d UTC\)$";
 
-    public AgentPollTests() => BaserowStandIn.EnsureStarted();
-
     private static Task<long> AddCommandAsync(string command, string mark = "") =>
         BaserowStandIn.AddRowAsync("MARS_Commands", new Dictionary<string, string>
         {

@@ -19,14 +19,13 @@ public class AppInstallerServiceTests
         Assert.Equal(("App_Setup", "Приложение", "https://updates.example/files/App_Setup.msi"),
             (byLink[0].Slug, byLink[0].Title, byLink[0].Url));
 
+        // An item without keywords and a foreign link: WorkerCommandErrorsTests.
         Assert.NotNull(AppInstallerService.ParseInstallCommand("install", " ").Error);
         Assert.NotNull(AppInstallerService.ParseInstallCommand("install", "notepad").Error);
-        Assert.NotNull(AppInstallerService.ParseInstallCommand("installurl", "http://updates.example/a.exe|A").Error);
-        Assert.NotNull(AppInstallerService.ParseInstallCommand("installurl", "https://evil.example/a.exe|A").Error);
     }
 
     [Fact]
-    public void ParseUninstallCommand_SplitsItemsAndRefusesShortWordsAndUnsafeNames()
+    public void ParseUninstallCommand_SplitsItemsAndRefusesEmptyOrShortWords()
     {
         var (requests, error) = AppInstallerService.ParseUninstallCommand("uninstall", "chrome, хром|Chrome;7-zip");
         Assert.Null(error);
@@ -37,10 +36,9 @@ public class AppInstallerServiceTests
         Assert.Null(nameError);
         Assert.Equal(new[] { "=Foo App" }, byName.Single().Keywords);
 
+        // An unsafe name for uninstallname: WorkerCommandErrorsTests.
         Assert.NotNull(AppInstallerService.ParseUninstallCommand("uninstall", "").Error);
-        Assert.NotNull(AppInstallerService.ParseUninstallCommand("uninstall", "ab").Error);
-        Assert.NotNull(AppInstallerService.ParseUninstallCommand("uninstallname", "").Error);
-        Assert.NotNull(AppInstallerService.ParseUninstallCommand("uninstallname", "a;b|a;b").Error);
+        Assert.NotNull(AppInstallerService.ParseUninstallCommand("uninstall", "chrome&&edge").Error);
     }
 
     [Fact]

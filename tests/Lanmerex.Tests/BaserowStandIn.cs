@@ -20,8 +20,7 @@ public static class BaserowStandIn
 {
     private const string Token = "lanmerex-tests";
     private static readonly Dictionary<string, long> Tables = new() { ["MARS_Commands"] = 1, ["ID"] = 2, ["MARS_Releases"] = 3 };
-    private static readonly object Gate = new();
-    private static HttpClient? _http;
+    private static HttpClient _http = null!;
 
     /// <summary>PATCH bodies the stand-in received, in order (what the tests of "only these cells" look at).</summary>
     internal static readonly ConcurrentQueue<string> Patches = new();
@@ -29,44 +28,36 @@ public static class BaserowStandIn
     /// <summary>While true the stand-in drops every connection, as an unreachable server would.</summary>
     internal static volatile bool Unreachable;
 
+    public static string Url { get; private set; } = "";
+
     // AgentBaserow reads baserow.json once per process: started before any test can touch it, so a
     // stale file from an earlier run is never read.
     [ModuleInitializer]
-    internal static void StartBeforeAnyTest() => EnsureStarted();
-
-    public static string Url { get; private set; } = "";
-
-    public static void EnsureStarted()
+    internal static void Start()
     {
-        lock (Gate)
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        var config = Path.Combine(AppContext.BaseDirectory, "baserow.json");
+        File.WriteAllText(config, JsonSerializer.Serialize(new { url = Url, token = Token, tables = Tables }));
+
+        var app = BaserowServer.StandIn.Build(["--urls", Url, "--config", config, "--Logging:LogLevel:Default=Warning"]);
+        app.Use(async (ctx, next) =>
         {
-            if (_http != null) return;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            var config = Path.Combine(AppContext.BaseDirectory, "baserow.json");
-            File.WriteAllText(config, JsonSerializer.Serialize(new { url, token = Token, tables = Tables }));
-
-            var app = BaserowServer.StandIn.Build(["--urls", url, "--config", config, "--Logging:LogLevel:Default=Warning"]);
-            app.Use(async (ctx, next) =>
+            if (Unreachable) { ctx.Abort(); return; }
+            if (HttpMethods.IsPatch(ctx.Request.Method))
             {
-                if (Unreachable) { ctx.Abort(); return; }
-                if (HttpMethods.IsPatch(ctx.Request.Method))
-                {
-                    ctx.Request.EnableBuffering();
-                    Patches.Enqueue(await new StreamReader(ctx.Request.Body, leaveOpen: true).ReadToEndAsync());
-                    ctx.Request.Body.Position = 0;
-                }
-                await next();
-            });
-            app.StartAsync().GetAwaiter().GetResult();
+                ctx.Request.EnableBuffering();
+                Patches.Enqueue(await new StreamReader(ctx.Request.Body, leaveOpen: true).ReadToEndAsync());
+                ctx.Request.Body.Position = 0;
+            }
+            await next();
+        });
+        app.StartAsync().GetAwaiter().GetResult();
 
-            var http = new HttpClient { BaseAddress = new Uri(url + "/") };
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Token", Token);
-            Url = url;
-            _http = http;
-        }
+        _http = new HttpClient { BaseAddress = new Uri(Url + "/") };
+        _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Token", Token);
     }
 
     private static string Rows(string sheet, string tail = "") =>
@@ -74,19 +65,17 @@ public static class BaserowStandIn
 
     public static async Task<long> AddRowAsync(string sheet, IReadOnlyDictionary<string, string> fields)
     {
-        EnsureStarted();
-        using var response = await _http!.PostAsJsonAsync(Rows(sheet), fields);
+        using var response = await _http.PostAsJsonAsync(Rows(sheet), fields);
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt64();
     }
 
     public static async Task<List<Dictionary<string, string>>> RowsAsync(string sheet)
     {
-        EnsureStarted();
         var rows = new List<Dictionary<string, string>>();
         for (var page = 1; ; page++)
         {
-            var json = await _http!.GetFromJsonAsync<JsonElement>(Rows(sheet, $"?page={page}&size=200"));
+            var json = await _http.GetFromJsonAsync<JsonElement>(Rows(sheet, $"?page={page}&size=200"));
             rows.AddRange(json.GetProperty("results").EnumerateArray().Select(r => r.EnumerateObject()
                 .Where(p => p.Name != "order")
                 .ToDictionary(p => p.Name, p => p.Value.ValueKind switch
@@ -101,8 +90,7 @@ public static class BaserowStandIn
 
     public static async Task DeleteRowAsync(string sheet, long id)
     {
-        EnsureStarted();
-        using var response = await _http!.DeleteAsync(Rows(sheet, id + "/"));
+        using var response = await _http.DeleteAsync(Rows(sheet, id + "/"));
         response.EnsureSuccessStatusCode();
     }
 }

@@ -8,8 +8,6 @@ namespace Lanmerex.Tests;
 /// <summary>The program's Baserow path (AgentIdSheet, AgentSheets → AgentBaserow → BaserowSheets) against the stand-in.</summary>
 public class BaserowTests
 {
-    public BaserowTests() => BaserowStandIn.EnsureStarted();
-
     private static async Task<Dictionary<string, string>> AgentRowAsync(string id) =>
         (await BaserowStandIn.RowsAsync("ID")).Single(r => r["ID"] == id);
 

@@ -8,7 +8,7 @@ public class InstallerHashTests
     private static readonly string Pin = new('a', 64);
 
     [Fact]
-    public void Take_RemovesTheShaOptionAndRefusesMalformedOrConflictingOnes()
+    public void Take_RemovesTheShaOption_AndVerifyComparesTheFileWithThePin()
     {
         var (core, sha, error) = InstallerHash.Take($"https://updates.example/a.exe|sha256={Pin.ToUpperInvariant()}|force");
         Assert.Equal(("https://updates.example/a.exe|force", Pin), (core, sha));
@@ -18,11 +18,7 @@ public class InstallerHashTests
         Assert.Equal(("https://updates.example/a.exe", "", (string?)null), (plain.Core, plain.Sha256, plain.Error));
         Assert.NotNull(InstallerHash.Take("x|sha256=abc").Error);
         Assert.NotNull(InstallerHash.Take($"x|sha256={Pin}|sha256={new string('b', 64)}").Error);
-    }
 
-    [Fact]
-    public void Verify_ComparesTheFileWithThePinAndSkipsAnEmptyPin()
-    {
         var path = Path.GetTempFileName();
         try
         {

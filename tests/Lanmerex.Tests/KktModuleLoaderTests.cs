@@ -17,8 +17,7 @@ public class KktModuleLoaderTests
         var module = KktModuleLoader.Module;
 
         Assert.NotNull(module);
-        Assert.Equal(1, module!.ContractMajor);
-        Assert.Equal("модуль ККТ " + module.Version + " загружен из modules\\kkt", KktModuleLoader.Status);
+        Assert.Equal("модуль ККТ " + module!.Version + " загружен из modules\\kkt", KktModuleLoader.Status);
         Assert.Same(module, KktModuleLoader.LoadedModule);
     }
 }

@@ -7,8 +7,6 @@ namespace Lanmerex.Tests;
 /// <summary>KktMonitorService's publish as the main window gives it: MarsBridge.PublishMonitorAsync.</summary>
 public class KktMonitorServiceTests
 {
-    public KktMonitorServiceTests() => BaserowStandIn.EnsureStarted();
-
     [Fact]
     public async Task Publish_AppendsAFinishedHealthRowForThisMachine()
     {

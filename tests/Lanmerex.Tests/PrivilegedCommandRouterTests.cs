@@ -6,7 +6,7 @@ namespace Lanmerex.Tests;
 public class PrivilegedCommandRouterTests
 {
     [Fact]
-    public void Route_MapsCommandWordsToHandlers()
+    public void Route_MapsCommandWordsToHandlers_AndSortsTheKinds()
     {
         Assert.Equal(PrivilegedKind.Rename, PrivilegedCommandRouter.Route("rename", "KASSA-2"));
         Assert.Equal(PrivilegedKind.SleepNow, PrivilegedCommandRouter.Route("sleep", "now"));
@@ -29,11 +29,8 @@ public class PrivilegedCommandRouterTests
         foreach (var word in new[] { "timeout", "schedule", "install", "installurl", "uninstall", "uninstallname" })
             Assert.Equal(PrivilegedKind.None, PrivilegedCommandRouter.Route(word, ""));
         Assert.Equal(PrivilegedKind.Timeout, PrivilegedCommandRouter.Route("timeout", "sleep:0"));
-    }
 
-    [Fact]
-    public void SoftwareAndSystemKinds_LeaveRenameOut()
-    {
+        // Software kinds and system kinds; Rename is neither.
         Assert.True(PrivilegedCommandRouter.IsSoftware(PrivilegedKind.Install));
         Assert.True(PrivilegedCommandRouter.IsSoftware(PrivilegedKind.RemoveEntry));
         Assert.False(PrivilegedCommandRouter.IsSystem(PrivilegedKind.Uninstall));

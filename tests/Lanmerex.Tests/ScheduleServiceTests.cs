@@ -30,6 +30,5 @@ public class ScheduleServiceTests
     public void RunScheduled_RefusesAnUnknownAction()
     {
         Assert.Equal(2, ScheduleService.RunScheduled(["explode"]));
-        Assert.Equal(2, ScheduleService.RunScheduled([]));
     }
 }

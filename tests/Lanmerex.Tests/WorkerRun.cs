@@ -1,4 +1,3 @@
-using System.Reflection;
 using Lanmerex.Service;
 using Lanmerex.Services;
 using Microsoft.Extensions.Configuration;
@@ -56,8 +55,6 @@ internal static class WorkerRun
         {
             stop.Cancel();
             await worker.StopAsync(CancellationToken.None);
-            // The service switched this process to its own busy flag; the agent-side tests after us want the agent's.
-            typeof(AgentJobs).GetField("_ownFlagName", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "agent-busy.flag");
             if (nightState == null) File.Delete(NightState.FilePath);
             else File.WriteAllBytes(NightState.FilePath, nightState);
         }

@@ -14,7 +14,7 @@ namespace Lanmerex.Services;
 /// <para>
 /// Команды: <c>install:&lt;слово,слово…&gt;[|название]</c> — программа из <see cref="AppRefreshService.Apps"/>
 /// (слово — её ключ или слово удаления), несколько через «;»; <c>installurl:&lt;https-ссылка&gt;|&lt;название&gt;</c>;
-/// <c>uninstall:&lt;слово,слово…&gt;[|название]</c> — всё, в имени чего есть одно из слов (от 3 знаков),
+/// <c>uninstall:&lt;слово,слово…&gt;[|название]</c> — всё, в имени чего есть одно из слов,
 /// несколько через «;»; <c>uninstallname:&lt;DisplayName&gt;|&lt;DisplayName&gt;</c> — точное имя.
 /// Слово, начатое с «=», совпадает только с именем целиком.
 /// </para>
@@ -147,9 +147,8 @@ public sealed class AppInstallerService
         {
             var (keywords, title) = SplitItem(item);
             if (keywords.Length == 0) return ([], nothing);
-            // A short word would match half of the installed programs.
-            var bad = keywords.FirstOrDefault(k => k.TrimStart('=').Trim().Length < 3 || !AgentCommandText.IsSafeUninstallName(k));
-            if (bad != null) return ([], $"ключевое слово «{bad}» не подходит: нужно от 3 знаков, без управляющих символов");
+            var bad = keywords.FirstOrDefault(k => !AgentCommandText.IsSafeUninstallName(k));
+            if (bad != null) return ([], $"недопустимое ключевое слово «{bad}»");
             requests.Add(new UninstallRequest(keywords, title.Length > 0 ? title : string.Join(", ", keywords)));
         }
         return requests.Count == 0 ? ([], nothing) : (requests, null);
@@ -469,7 +468,7 @@ public sealed class AppInstallerService
         var icon = entry.Icon.Trim().Trim('"');
         var comma = icon.LastIndexOf(',');
         if (comma > 0 && int.TryParse(icon[(comma + 1)..], out _)) icon = icon[..comma].Trim('"');
-        var candidates = new[] { entry.Uninstall.Length > 0 ? SplitCommand(entry.Uninstall).File : "", entry.Location, icon };
+        var candidates = new[] { entry.Uninstall.Length > 0 ? SplitCommand(entry.Uninstall).File : "", entry.Location.Trim('"'), icon };
         return candidates.FirstOrDefault(p => p.Trim().Length > 0
             && !(windows.Length > 0 && p.StartsWith(windows, StringComparison.OrdinalIgnoreCase))
             && (File.Exists(p) || Directory.Exists(p)));

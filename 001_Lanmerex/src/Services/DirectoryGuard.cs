@@ -37,7 +37,8 @@ public static class DirectoryGuard
     private const uint AttributeDirectory = 0x10;
     private const uint AttributeReparsePoint = 0x400;
 
-    [StructLayout(LayoutKind.Sequential)]
+    // Pack 4: the native FILETIMEs sit at 4-byte offsets, a C# long would be padded to 8.
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct ByHandleFileInformation
     {
         public uint FileAttributes;

@@ -1,4 +1,4 @@
-using System.Security;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Lanmerex.Services;
@@ -236,6 +236,7 @@ public sealed class ScheduleService
         }
     }
 
+    /// <summary>Задача возврата агента (AgentResumeTask.BuildXml) с календарным триггером вместо разового.</summary>
     private static string BuildXml(string action, string days, string time, string exePath)
     {
         var schedule = days == "daily"
@@ -243,86 +244,18 @@ public sealed class ScheduleService
             : "        <ScheduleByWeek>\r\n          <DaysOfWeek>"
               + string.Concat(days.Split(',').Select(c => "<" + Days.First(d => d.Code == c).Xml + " />"))
               + "</DaysOfWeek>\r\n          <WeeksInterval>1</WeeksInterval>\r\n        </ScheduleByWeek>\r\n";
-        // Пропущенную перезагрузку или выключение не выполняем при включении кассы — только очистку.
-        var startWhenAvailable = action == "clean" ? "true" : "false";
+        var xml = AgentResumeTask.BuildXml(DateTime.Today + TimeSpan.Parse(time, CultureInfo.InvariantCulture), true, exePath,
+            ScheduledSwitch + " " + action, $"Расписание DORVILOR ID: {action} {days} {time}", "PT2H");
+        // Пропущенную перезагрузку или выключение не выполняем при включении кассы — только очистку;
         // poweron выводит кассу из сна: ради этого задача и стоит.
-        var wake = action == "poweron" ? "true" : "false";
-        return "<?xml version=\"1.0\" encoding=\"UTF-16\"?>\r\n"
-            + "<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\">\r\n"
-            + "  <RegistrationInfo>\r\n"
-            + "    <Description>" + SecurityElement.Escape($"Расписание DORVILOR ID: {action} {days} {time}") + "</Description>\r\n"
-            + "    <Author>DORVILOR ID</Author>\r\n"
-            + "  </RegistrationInfo>\r\n"
-            + "  <Triggers>\r\n"
-            + "    <CalendarTrigger>\r\n"
-            // Время без зоны — местное время машины.
-            + "      <StartBoundary>2020-01-01T" + time + ":00</StartBoundary>\r\n"
-            + "      <Enabled>true</Enabled>\r\n"
-            + schedule
-            + "    </CalendarTrigger>\r\n"
-            + "  </Triggers>\r\n"
-            + "  <Principals>\r\n"
-            + "    <Principal id=\"Author\">\r\n"
-            + "      <UserId>S-1-5-18</UserId>\r\n"
-            + "      <RunLevel>HighestAvailable</RunLevel>\r\n"
-            + "    </Principal>\r\n"
-            + "  </Principals>\r\n"
-            + "  <Settings>\r\n"
-            + "    <MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy>\r\n"
-            + "    <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>\r\n"
-            + "    <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>\r\n"
-            + "    <AllowHardTerminate>true</AllowHardTerminate>\r\n"
-            + "    <StartWhenAvailable>" + startWhenAvailable + "</StartWhenAvailable>\r\n"
-            + "    <RunOnlyIfNetworkAvailable>false</RunOnlyIfNetworkAvailable>\r\n"
-            + "    <IdleSettings>\r\n"
-            + "      <StopOnIdleEnd>false</StopOnIdleEnd>\r\n"
-            + "      <RestartOnIdle>false</RestartOnIdle>\r\n"
-            + "    </IdleSettings>\r\n"
-            + "    <AllowStartOnDemand>true</AllowStartOnDemand>\r\n"
-            + "    <Enabled>true</Enabled>\r\n"
-            + "    <Hidden>false</Hidden>\r\n"
-            + "    <RunOnlyIfIdle>false</RunOnlyIfIdle>\r\n"
-            + "    <WakeToRun>" + wake + "</WakeToRun>\r\n"
-            + "    <ExecutionTimeLimit>PT2H</ExecutionTimeLimit>\r\n"
-            + "    <Priority>7</Priority>\r\n"
-            + "  </Settings>\r\n"
-            + "  <Actions Context=\"Author\">\r\n"
-            + "    <Exec>\r\n"
-            + "      <Command>" + SecurityElement.Escape(exePath) + "</Command>\r\n"
-            + "      <Arguments>" + ScheduledSwitch + " " + action + "</Arguments>\r\n"
-            + "    </Exec>\r\n"
-            + "  </Actions>\r\n"
-            + "</Task>\r\n";
+        return xml.Replace("<TimeTrigger>", "<CalendarTrigger>")
+            .Replace("    </TimeTrigger>", schedule + "    </CalendarTrigger>")
+            .Replace("<StartWhenAvailable>true<", $"<StartWhenAvailable>{(action == "clean" ? "true" : "false")}<")
+            .Replace("<WakeToRun>false<", $"<WakeToRun>{(action == "poweron" ? "true" : "false")}<");
     }
 
     private static (int Code, string Output) Shutdown(string mode, string comment)
-    {
-        try
-        {
-            var start = new System.Diagnostics.ProcessStartInfo(CleanupService.SystemTool("shutdown.exe"))
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = ConsoleEncoding.Ansi,
-                StandardErrorEncoding = ConsoleEncoding.Ansi,
-            };
-            foreach (var arg in new[] { mode, "/f", "/t", "60", "/c", comment })
-            {
-                start.ArgumentList.Add(arg);
-            }
-            using var process = System.Diagnostics.Process.Start(start)!;
-            var stderr = process.StandardError.ReadToEndAsync();
-            var stdout = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return (process.ExitCode, (stdout + stderr.GetAwaiter().GetResult()).Trim());
-        }
-        catch (Exception ex)
-        {
-            return (-1, ex.Message);
-        }
-    }
+        => AgentResumeTask.RunConsole($"\"{CleanupService.SystemTool("shutdown.exe")}\" {mode} /f /t 60 /c \"{comment}\"");
 
     private static string Shorten(string text) => text.Length > 160 ? text[..160] + "…" : text;
 }

@@ -23,13 +23,6 @@ namespace Dorvilor.Baserow
             [JsonPropertyName("token")] public string? Token { get; set; }
             [JsonPropertyName("tables")] public Dictionary<string, long>? Tables { get; set; }
 
-            private static readonly JsonSerializerOptions Options = new()
-            {
-                PropertyNameCaseInsensitive = true,
-                ReadCommentHandling = JsonCommentHandling.Skip,
-                AllowTrailingCommas = true,
-            };
-
             /// <summary>
             /// Файл <paramref name="path"/> (рядом с программой), если он есть, целиком заменяет
             /// встроенный ресурс. Нет ни того, ни другого — «не настроено»; испорченный файл — исключение.
@@ -41,9 +34,9 @@ namespace Dorvilor.Baserow
                     if (File.Exists(path))
                     {
                         using var file = File.OpenRead(path);
-                        return JsonSerializer.Deserialize<Config>(file, Options) ?? new Config();
+                        return JsonSerializer.Deserialize<Config>(file) ?? new Config();
                     }
-                    return embedded == null ? new Config() : JsonSerializer.Deserialize<Config>(embedded, Options) ?? new Config();
+                    return embedded == null ? new Config() : JsonSerializer.Deserialize<Config>(embedded) ?? new Config();
                 }
             }
         }
@@ -246,7 +239,9 @@ namespace Dorvilor.Baserow
                 var text = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
                     throw new BaserowException((int)response.StatusCode, $"Baserow ответил {(int)response.StatusCode}: {Detail(text)}");
-                return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+                if (text.Length == 0) return default;
+                using var doc = JsonDocument.Parse(text);
+                return doc.RootElement.Clone();
             }
             catch (Exception ex)
             {
