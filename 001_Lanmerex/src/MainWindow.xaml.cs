@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         _night.Start();
         _lite.Start();
         _monitor.Start();
-        MarsBridge.StartAgentPoll(_lite);
+        MarsBridge.StartAgentPoll(_lite, _night);
         _ = LicenseCheck.RunAsync(r => Dispatcher.BeginInvoke(() =>
             LicenseText.Text = r.Allowed ? "есть" : "нет — " + r.Reason), _cts.Token);
         _ = StartAsync();

@@ -42,4 +42,30 @@ public class AgentPollTests
         Assert.Equal("seen:agent", mark);
         Assert.Matches("^Ошибка: не указана ссылка на установщик драйвера ККТ" + Stamp, answer);
     }
+
+    [Fact]
+    public async Task NightAndLiteRows_AreAnsweredByTheAgent()
+    {
+        var saved = File.Exists(NightSettings.FilePath) ? File.ReadAllBytes(NightSettings.FilePath) : null;
+        try
+        {
+            var set = await AddCommandAsync("night:set|time=1:30;budget=45");
+            var bad = await AddCommandAsync("night:set|budget=1");
+            var lite = await AddCommandAsync("lite:status");
+            var unknown = await AddCommandAsync("lite:nosuch");
+
+            await PollAsync();
+
+            Assert.Matches(@"^NIGHT:enabled=0\|time=01:30\|shutdown=0\|shutdownat=01:00\|budget=45\|update=1\|source=mars" + Stamp, (await RowAsync(set)).Answer);
+            Assert.Equal(("01:30", 45), (NightSettings.Load().Time, NightSettings.Load().BudgetMinutes));
+            Assert.Matches("^Ошибка: budget=1: нужно от 5 до 300 минут" + Stamp, (await RowAsync(bad)).Answer);
+            Assert.Matches(@"^LITE:state=\w+\|version=" , (await RowAsync(lite)).Answer);
+            Assert.Matches("^Ошибка: неизвестная команда lite «nosuch»", (await RowAsync(unknown)).Answer);
+        }
+        finally
+        {
+            if (saved is null) File.Delete(NightSettings.FilePath);
+            else File.WriteAllBytes(NightSettings.FilePath, saved);
+        }
+    }
 }

@@ -1134,7 +1134,7 @@ public sealed class Worker : BackgroundService
                     rowNum.Num, Environment.MachineName, fromVersion, toVersion, DateTime.UtcNow,
                     package.Command, thenCommand));
                 await SafeUpdateCellAsync(cell, isModule
-                    ? "Скачано. Ставлю модуль ККТ " + (toVersion.Length > 0 ? toVersion : "") + " — агент перезапустится сам"
+                    ? "Скачано. Ставлю " + package.Title + " " + (toVersion.Length > 0 ? toVersion : "") + " — агент перезапустится сам"
                     : $"Скачано. Ставлю DORVILOR ID {(toVersion.Length > 0 ? toVersion : "новой версии")} " +
                       $"(сейчас {fromVersion}) — агент перезапустится сам");
                 // После записи в лист и до запуска установщика. Так если страховка убьёт процесс

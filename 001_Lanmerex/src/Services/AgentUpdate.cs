@@ -197,7 +197,7 @@ public static class AgentUpdate
             throw new InvalidOperationException($"файл не похож на установщик «{package.ProductName}» (в нём указано «{(product.Length > 0 ? product : "без названия")}»). " +
                 (package == Agent
                     ? "Самообновление умеют только установщики, собранные после его появления"
-                    : "Нужен Lanmerex_KktModule_Setup_<версия>.exe из хранилища"));
+                    : $"Нужен {Path.GetFileNameWithoutExtension(package.FileName)}_<версия>.exe из хранилища"));
 
         var version = info.ProductVersion?.Trim() ?? "";
         var target = Stage(package, staged);

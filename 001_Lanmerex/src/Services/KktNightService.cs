@@ -285,7 +285,7 @@ public sealed class KktNightService : IDisposable
     {
         if (DateTime.Now - _lastKkmPoll < KkmPollPeriod) return;
         if (LiteTakeover.IsLiteActive) return;
-        if (KktModuleLoader.Module is null) return;                // модуль не загружен — ради прозвона не подгружаем
+        if (KktModuleLoader.LoadedModule is null) return;          // модуль не загружен — ради прозвона не подгружаем
         if (KktRemoteService.IsBusy) return;                       // идёт работа с кассой из MARS
         // Stamped before the call, so failing polls are also limited to one a minute.
         _lastKkmPoll = DateTime.Now;

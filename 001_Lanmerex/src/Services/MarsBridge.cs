@@ -75,7 +75,8 @@ public static class MarsBridge
     //
     // Агент берёт то, что может только он, в сеансе пользователя: kkt:<sub>[|значение] (модуль ККТ),
     // kktupdate:<url>[|название][|force][|warn=N][|reboot][|sha256=…] (драйвер ставится через окно мастера),
-    // lite:restore, appupdate:now и uninstall:/uninstallname:, которые служба оставила (программы
+    // lite:<restore|status|check>, night:<status|run|set|ключ=значение…> (настройки — NightSettings.Apply),
+    // appupdate:now и uninstall:/uninstallname:, которые служба оставила (программы
     // поставлены для пользователя). Строка занимается меткой seen:agent (служба ставит seen:svc),
     // ход работы и ответ с временем UTC пишутся в E. Данных команды (payload) в листе нет: модуль ККТ
     // получает null, как у мониторинга и ночного прогона.
@@ -95,13 +96,15 @@ public static class MarsBridge
 
     private static System.Threading.Timer? _agentTimer;
     private static LiteTakeover? _lite;
+    private static KktNightService? _night;
     private static AgentSheets? _agentSheets;
     private static int _agentPolling;
 
     /// <summary>Запускает опрос листа команд агентом (главное окно, при старте).</summary>
-    public static void StartAgentPoll(LiteTakeover lite)
+    public static void StartAgentPoll(LiteTakeover lite, KktNightService night)
     {
         _lite = lite;
+        _night = night;
         _agentTimer?.Dispose();
         _agentTimer = new System.Threading.Timer(_ => _ = AgentTickAsync(), null, TimeSpan.FromSeconds(5), AgentPollPeriod);
     }
@@ -196,8 +199,8 @@ public static class MarsBridge
                 "kkt" => cell => KktRemoteService.ExecuteAsync(arg, cell.Progress,
                     () => Task.FromResult<string?>(null), _ => Task.FromResult(false)),
                 "kktupdate" => cell => RunKktUpdateAsync(arg, cell),
-                "lite" when arg.Equals("restore", StringComparison.OrdinalIgnoreCase) =>
-                    _ => Task.FromResult(_lite?.Restore() ?? "LITE:result=error|note=переход с Lite в агенте не запущен"),
+                "lite" => LiteCommand(arg),
+                "night" => NightCommand(arg),
                 "appupdate" when arg.Split('|', 2)[0].Trim().Equals("now", StringComparison.OrdinalIgnoreCase) =>
                     RunRefreshNowAsync,
                 "uninstall" or "uninstallname" when arg.Length > 0 && AgentCommandAge(Cell(0)) >= UninstallLeftByService =>
@@ -239,6 +242,37 @@ public static class MarsBridge
             started.Add(Task.Run(() => RunAgentCommandAsync(answerCell, run)));
         }
         return started;
+    }
+
+    private const string NotStarted = "Ошибка: фоновая работа агента не запущена";
+
+    /// <summary>lite:restore — вернуть Lite; status — состояние перехода; check — шаг перехода сейчас.</summary>
+    private static Func<AgentCell, Task<string>> LiteCommand(string arg) => arg.Trim().ToLowerInvariant() switch
+    {
+        "restore" => _ => Task.FromResult(_lite?.Restore() ?? NotStarted),
+        "status" => _ => Task.FromResult(LiteTakeover.Describe()),
+        "check" => _ => _lite?.TickAsync(force: true) ?? Task.FromResult(NotStarted),
+        var sub => _ => Task.FromResult($"Ошибка: неизвестная команда lite «{sub}» (есть restore, status, check)"),
+    };
+
+    /// <summary>night:status — настройки и итоги ночи; run — прогон сейчас; set|ключ=значение… — настройки ночи.</summary>
+    private static Func<AgentCell, Task<string>> NightCommand(string arg)
+    {
+        var (sub, value) = Dorvilor.Baserow.AgentCommandText.SplitSub(arg);
+        return sub switch
+        {
+            "status" => _ => Task.FromResult(_night?.Describe() ?? NotStarted),
+            "run" => _ => _night?.RunAsync(NightSettings.Load(), "", manual: true) ?? Task.FromResult(NotStarted),
+            "set" => _ =>
+            {
+                var settings = NightSettings.Load();
+                var error = settings.Apply(value);
+                if (error is not null) return Task.FromResult("Ошибка: " + error);
+                settings.Save();
+                return Task.FromResult("NIGHT:" + settings.Describe());
+            },
+            _ => _ => Task.FromResult($"Ошибка: неизвестная команда ночи «{sub}» (есть status, run, set|ключ=значение…)"),
+        };
     }
 
     /// <summary>Занять строку меткой агента и убедиться, что служба не заняла её первой (как Worker.ClaimRowAsync).</summary>
