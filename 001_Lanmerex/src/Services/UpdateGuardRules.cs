@@ -109,10 +109,11 @@ public static class UpdateGuardRules
         // createdLocal appears only in this rem line.
         s.Append($"rem Создана {createdLocal:yyyy-MM-dd HH:mm}; запускается планировщиком под SYSTEM.\r\n");
         // When the agent exists, it does the checks itself in guard mode, and its exit code
-        // becomes the script's.
+        // becomes the script's: a bare exit /b keeps it (%errorlevel% inside the block would be
+        // expanded before the agent runs).
         s.Append($"if exist \"{agentExe}\" (\r\n");
         s.Append($"  \"{agentExe}\" {Switch}\r\n");
-        s.Append($"  exit /b %errorlevel%\r\n");
+        s.Append($"  exit /b\r\n");
         s.Append(")\r\n");
         s.Append("rem Агента нет — установка оборвалась. Возвращаем службу.\r\n");
         s.Append($"\"{sc}\" config {serviceName} start= auto\r\n");
