@@ -907,7 +907,7 @@ public sealed class Worker : BackgroundService
     }
 
     /// <summary>Возраст ISO-времени команды; нечитаемое время = давно (выполняем).</summary>
-    private static TimeSpan CommandAge(string rawTime)
+    internal static TimeSpan CommandAge(string rawTime)
     {
         // The sheet time has no zone and is taken as UTC. AssumeUniversal without
         // AdjustToUniversal returns local time, which ToUniversalTime converts back.

@@ -203,7 +203,7 @@ public static class MarsBridge
                 "night" => NightCommand(arg),
                 "appupdate" when arg.Split('|', 2)[0].Trim().Equals("now", StringComparison.OrdinalIgnoreCase) =>
                     RunRefreshNowAsync,
-                "uninstall" or "uninstallname" when arg.Length > 0 && AgentCommandAge(Cell(0)) >= UninstallLeftByService =>
+                "uninstall" or "uninstallname" when arg.Length > 0 && Lanmerex.Service.Worker.CommandAge(Cell(0)) >= UninstallLeftByService =>
                     cell => RunUninstallAsync(cmd, cell),
                 _ => null,
             };
@@ -300,13 +300,6 @@ public static class MarsBridge
         }
         await cell.FinishAsync(answer);
     }
-
-    /// <summary>Возраст команды по колонке A (UTC); нечитаемое время — давняя команда, как у службы.</summary>
-    private static TimeSpan AgentCommandAge(string rawTime) =>
-        DateTime.TryParseExact(rawTime, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var time)
-            ? DateTime.UtcNow - time
-            : TimeSpan.MaxValue;
 
     /// <summary>Работа через общую очередь агента и службы; повтор той же работы пропускается.</summary>
     private static async Task<string> RunAgentJobAsync(string title, string key, AgentCell cell, Func<Task<string>> body)
