@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using DORVILOR.License;
 using Lanmerex.Services;
 using Forms = System.Windows.Forms;
 
@@ -35,6 +36,7 @@ public partial class MainWindow : Window
         Environment.GetCommandLineArgs().Any(a => string.Equals(a, "--minimized", StringComparison.OrdinalIgnoreCase));
     private Timer? _heartbeat;
     private SystemWindow? _system;
+    private SettingsWindow? _settings;
     private bool _reallyExit;
 
     public MainWindow()
@@ -47,7 +49,6 @@ public partial class MainWindow : Window
         IdText.Text = _id ?? "не найден (RustDesk)";
         RightsText.Text = ElevationService.RightsText;
         VersionText.Text = MarsBridge.AgentVersion;
-        ElevateButton.Visibility = ElevationService.IsElevated ? Visibility.Collapsed : Visibility.Visible;
 
         // Program.Main shows the window through app.Run; --minimized hides it again as soon as it
         // loads, minimized and off the taskbar meanwhile so it does not flash.
@@ -66,6 +67,7 @@ public partial class MainWindow : Window
         }
 
         _status.Businesses = _config.Businesses;
+        ConfigManager.BusinessChanged += OnBusinessChanged;
         _status.Updated += _ => Dispatcher.BeginInvoke(ShowIncidents);
         _status.IncidentAppeared += i => Dispatcher.BeginInvoke(() =>
             _tray.ShowBalloonTip(15000, "Сбой Norlalor IS: " + i.SeverityText, i.Title + "\n" + i.ComponentsText,
@@ -76,8 +78,7 @@ public partial class MainWindow : Window
         _lite.Start();
         _monitor.Start();
         MarsBridge.StartAgentPoll(_lite, _night);
-        _ = LicenseCheck.RunAsync(r => Dispatcher.BeginInvoke(() =>
-            LicenseText.Text = r.Allowed ? "есть" : "нет — " + r.Reason), _cts.Token);
+        _ = LicenseCheck.RunAsync(r => Dispatcher.BeginInvoke(() => ShowLicense(r)), _cts.Token);
         _ = StartAsync();
     }
 
@@ -210,6 +211,7 @@ public partial class MainWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         _cts.Cancel();
+        ConfigManager.BusinessChanged -= OnBusinessChanged;
         _heartbeat?.Dispose();
         MarsBridge.StopAgentPoll();
         _monitor.Dispose();
@@ -221,6 +223,8 @@ public partial class MainWindow : Window
         _tray.Visible = false;
         _tray.Dispose();
         base.OnClosed(e);
+        // Процесс сейчас выйдет: дописать журнал, как RunGuard и RunResume.
+        _log.Dispose();
     }
 
     /// <summary>«Выход» в трее: агент закрыт пользователем — служба его не поднимает до автовозврата.</summary>
@@ -283,32 +287,35 @@ public partial class MainWindow : Window
         _system.Show();
     }
 
-    private void Settings_Click(object sender, RoutedEventArgs e) =>
-        new SettingsWindow(_config) { Owner = this }.ShowDialog();
+    private void Settings_Click(object sender, RoutedEventArgs e)
+    {
+        _settings = new SettingsWindow(_config) { Owner = this };
+        _settings.ShowDialog();
+        _settings = null;
+    }
+
+    /// <summary>MARS прислал бизнес: аварии — только его, открытые «Настройки» показывают новый.</summary>
+    private void OnBusinessChanged(int business)
+    {
+        _status.Businesses = _config.Businesses;
+        Dispatcher.BeginInvoke(() => _settings?.ShowBusiness());
+    }
 
     private void Log_Click(object sender, RoutedEventArgs e) => new LogWindow().Show();
 
-    /// <summary>Как Elevate_Click окна «Система»: перезапуск с UAC, этот экземпляр выходит.</summary>
-    private void Elevate_Click(object sender, RoutedEventArgs e)
-    {
-        if (_system is { IsBusy: true })
-        {
-            MessageBox.Show("Перезапустить агент с правами администратора сейчас нельзя: в окне «Система» идёт операция. " +
-                            "Дождитесь её окончания и повторите.", "DORVILOR ID", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        if (!KktSession.ConfirmInterrupt("Перезапустить агент с правами администратора")) return;
+    private void ShowLicense(LicenseResult r) => LicenseText.Text = r.Allowed ? "есть" : "нет — " + r.Reason;
 
-        if (ElevationService.RestartElevated(out var error))
-        {
-            MarkReallyExit();
-            Application.Current.Shutdown();
-        }
-        else
-        {
-            MessageBox.Show("Не удалось получить права администратора.\n\n" +
-                            (string.IsNullOrEmpty(error) ? "Запрос отклонён." : error),
-                "DORVILOR ID — права администратора", MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
+    private async void CheckLicense_Click(object sender, RoutedEventArgs e)
+    {
+        LicenseText.Text = "проверяю…";
+        try { ShowLicense(await LicenseCheck.CheckNowAsync()); }
+        catch (Exception ex) { LicenseText.Text = "проверка не удалась — " + ex.GetBaseException().Message; }
+    }
+
+    private async void CheckMars_Click(object sender, RoutedEventArgs e)
+    {
+        MarsText.Text = "проверяю…";
+        var (ok, detail) = await AgentIdSheet.ProbeBaserowAsync();
+        MarsText.Text = ok ? "Сервер MARS " + detail : "Нет связи с сервером MARS — " + detail;
     }
 }

@@ -11,10 +11,10 @@ public class AgentPollTests
 {
     private const string Stamp = @" \(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d UTC\)$";
 
-    private static Task<long> AddCommandAsync(string command, string mark = "") =>
+    private static Task<long> AddCommandAsync(string command, string mark = "", int secondsAgo = 0) =>
         BaserowStandIn.AddRowAsync("MARS_Commands", new Dictionary<string, string>
         {
-            ["Время"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
+            ["Время"] = DateTime.UtcNow.AddSeconds(-secondsAgo).ToString("yyyy-MM-dd HH:mm:ss"),
             ["Компьютер"] = Environment.MachineName,
             ["Команда"] = command,
             ["Отметка"] = mark,
@@ -66,6 +66,46 @@ public class AgentPollTests
         {
             if (saved is null) File.Delete(NightSettings.FilePath);
             else File.WriteAllBytes(NightSettings.FilePath, saved);
+        }
+    }
+
+    [Fact]
+    public async Task RemoveEntryRow_IsTakenOnlyOnceTheServiceLeftIt()
+    {
+        var fresh = await AddCommandAsync("removeentry:Old Cash Program 1.0");
+        var left = await AddCommandAsync("removeentry:Old Cash Program 1.0", secondsAgo: 120);
+
+        await PollAsync();
+
+        Assert.Equal(("", ""), await RowAsync(fresh));
+        // No registry here: the entry is not found, as on a machine where it is already gone.
+        Assert.Matches("^Removeentry: записи «Old Cash Program 1.0» в списке программ нет" + Stamp, (await RowAsync(left)).Answer);
+    }
+
+    [Fact]
+    public async Task BusinessRow_IsSavedForTheStatusPage_AndANonNumberIsRefused()
+    {
+        var path = AppPaths.Flag("settings.json");
+        var saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        int? raised = null;
+        Action<int> changed = id => raised = id;
+        ConfigManager.BusinessChanged += changed;
+        try
+        {
+            var business = await AddCommandAsync("business:1");
+            var bad = await AddCommandAsync("business:Дринкит");
+
+            await PollAsync();
+
+            Assert.Matches("^Бизнес машины: Дринкит" + Stamp, (await RowAsync(business)).Answer);
+            Assert.Equal<(int?, int?)>((1, 1), (new ConfigManager().GetBusiness(), raised));
+            Assert.Matches(@"^Ошибка: номер бизнеса должен быть числом \(business:<номер>\), получено «Дринкит»" + Stamp, (await RowAsync(bad)).Answer);
+        }
+        finally
+        {
+            ConfigManager.BusinessChanged -= changed;
+            if (saved is null) File.Delete(path);
+            else File.WriteAllBytes(path, saved);
         }
     }
 }

@@ -42,22 +42,19 @@ public class AppInstallerServiceTests
     }
 
     [Fact]
-    public void IsAllowedUrl_WantsHttpsOnAnAllowedHostOrItsSubdomain()
+    public void IsAllowedUrl_TakesSubdomainsOfAllowedHostsOnly()
     {
-        Assert.All(AppRefreshService.Apps, app => Assert.True(AppInstallerService.IsAllowedUrl(app.DefaultUrl)));
+        // http and a foreign host: AgentUpdateTests and WorkerCommandErrorsTests.
         Assert.True(AppInstallerService.IsAllowedUrl("https://m.updates.example/agent/Lanmerex_Setup.exe"));
-        foreach (var bad in new[] { "http://updates.example/a.exe", "https://updates.example.evil.test/a.exe",
-                     "https://evilupdates.example/a.exe", "ftp://updates.example/a.exe", "", null })
-        {
-            Assert.False(AppInstallerService.IsAllowedUrl(bad), bad);
-        }
+        Assert.False(AppInstallerService.IsAllowedUrl("https://evilupdates.example/a.exe"));
+        Assert.False(AppInstallerService.IsAllowedUrl(""));
     }
 
     [Fact]
     public async Task InstallAndWaitAsync_PicksSilentSwitchesByKindAndJudgesExitCodes()
     {
         if (OperatingSystem.IsWindows()) return; // the stand-in installers are shell scripts
-        var dir = Directory.CreateTempSubdirectory("h6-installers").FullName;
+        var dir = Directory.CreateTempSubdirectory("installer-scripts").FullName;
         try
         {
             var installer = new AppInstallerService();

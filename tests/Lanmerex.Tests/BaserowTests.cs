@@ -65,14 +65,20 @@ public class BaserowTests
         Assert.Equal(ids, rows.Skip(i - 1).Take(3).Select(r => r.Row));
         Assert.Equal(["2025-01-01 10:00:00", machine, "ping:2", "", "", ""], rows[i].Values);
 
-        // As Worker addresses it: row i of the result is sheet row i + 2; a claim reads back what it wrote.
+        // As Worker addresses it: row i of the result is sheet row i + 2; a claim reads back what it wrote,
+        // and the row keeps its number through the claim when MARS deletes the row above meanwhile.
         var rowNum = new SheetRow(i + 2, ids[1]);
         Assert.True(await sheets.UpdateCellAsync($"MARS_Commands!D{rowNum}", "seen:svc"));
+        await BaserowStandIn.DeleteRowAsync("MARS_Commands", ids[0]);
         Assert.Equal("seen:svc", (await sheets.ReadRangeAsync($"MARS_Commands!D{rowNum}:D{rowNum}"))![0][0]);
         Assert.True(await sheets.UpdateCellAsync($"MARS_Commands!E{rowNum}", "готово"));
         var mine = (await BaserowStandIn.RowsAsync("MARS_Commands")).Where(r => r["Компьютер"] == machine).ToList();
-        Assert.Equal(["", "готово", ""], mine.Select(r => r.GetValueOrDefault("Ответ", "")));
-        Assert.Equal(["", "seen:svc", ""], mine.Select(r => r.GetValueOrDefault("Отметка", "")));
+        Assert.Equal(["готово", ""], mine.Select(r => r.GetValueOrDefault("Ответ", "")));
+        Assert.Equal(["seen:svc", ""], mine.Select(r => r.GetValueOrDefault("Отметка", "")));
+
+        // The row itself deleted: the read-back is empty, not the row now standing at that number.
+        await BaserowStandIn.DeleteRowAsync("MARS_Commands", ids[1]);
+        Assert.Empty((await sheets.ReadRangeAsync($"MARS_Commands!D{rowNum}:D{rowNum}"))!);
     }
 
     [Fact]

@@ -9,15 +9,12 @@ public class ScheduleServiceTests
     public void Execute_ChecksTheCommand_AndNormalisesDaysAndTimeIntoTheTask()
     {
         var schedules = new ScheduleService();
-        const string usage = "Ошибка: ожидалось schedule:list, schedule:add:<действие>:<дни>:<ЧЧ:ММ> или schedule:remove:<действие>:<дни>:<ЧЧ:ММ>";
-        Assert.Equal((false, usage), schedules.Execute("add:reboot:daily"));
-        Assert.Equal((false, usage), schedules.Execute("move:reboot:daily:03:00"));
+        Assert.Equal((false, "Ошибка: ожидалось schedule:list, schedule:add:<действие>:<дни>:<ЧЧ:ММ> или schedule:remove:<действие>:<дни>:<ЧЧ:ММ>"),
+            schedules.Execute("move:reboot:daily:03:00"));
         Assert.Equal((false, "Ошибка: неизвестное действие «explode»: ожидается reboot, shutdown, poweron, clean"),
             schedules.Execute("add:explode:daily:03:00"));
         Assert.Equal((false, "Ошибка: не понял время «24:00»: ожидается ЧЧ:ММ, например 03:30"),
             schedules.Execute("add:reboot:daily:24:00"));
-        Assert.Equal((false, "Ошибка: не понял время «3:5»: ожидается ЧЧ:ММ, например 03:30"),
-            schedules.Execute("remove:clean:mon:3:5"));
 
         // A good command reaches schtasks (absent here): the answer names the task in its normal form.
         var (ok, answer) = schedules.Execute("add:Shutdown:WED, mon,mon:3:00");

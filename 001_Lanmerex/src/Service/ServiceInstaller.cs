@@ -21,6 +21,13 @@ public static class ServiceInstaller
     /// <summary>--install-service: 0 — служба установлена и запущена, 1 — нет.</summary>
     public static int Install()
     {
+        // The log is disposed because this process exits right after, as in RunResume.
+        try { return InstallCore(); }
+        finally { _log.Dispose(); }
+    }
+
+    private static int InstallCore()
+    {
         var exe = Environment.ProcessPath;
         if (string.IsNullOrEmpty(exe))
         {
@@ -56,25 +63,19 @@ public static class ServiceInstaller
     /// <summary>--uninstall-service: 0 — службы нет (снята или не было), 1 — снять не удалось.</summary>
     public static int Uninstall()
     {
+        try { return UninstallCore(); }
+        finally { _log.Dispose(); }
+    }
+
+    private static int UninstallCore()
+    {
         if (!IsInstalled())
         {
             _log.Info($"Служба {ServiceName} не установлена — снимать нечего");
             return 0;
         }
-        try
-        {
-            using var sc = new ServiceController(ServiceName);
-            if (sc.Status != ServiceControllerStatus.Stopped)
-            {
-                sc.Stop();
-                sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
-            }
-        }
-        catch (Exception ex)
-        {
-            // sc delete still marks the service for removal; it goes once its process ends.
-            _log.Warn($"Служба {ServiceName} не остановилась: {ex.Message}");
-        }
+        // A service that did not stop is still marked for removal by sc delete; it goes once its process ends.
+        WatchdogControl.StopAll();
         var (code, output) = AgentResumeTask.RunConsole($"\"{Sc}\" delete {ServiceName}");
         if (code != 0)
         {
@@ -99,7 +100,7 @@ public static class ServiceInstaller
             }
             _autoTried = true;
             _log.Info($"Служба {ServiceName} не установлена — ставлю");
-            Install();
+            InstallCore();
         }
         catch (Exception ex)
         {

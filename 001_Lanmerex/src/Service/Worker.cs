@@ -31,7 +31,7 @@ public sealed class Worker : BackgroundService
     private readonly AppInstallerService _installer = new();
     private string? _noElevationSessionKey;
     /// <summary>Сколько после планового времени обновление оставляется агенту пользователя.</summary>
-    private static readonly TimeSpan RefreshHandover = TimeSpan.FromMinutes(5);
+    internal static readonly TimeSpan RefreshHandover = TimeSpan.FromMinutes(5);
     /// <summary>Ближайший разрешённый опрос MARS_Commands (UTC).</summary>
     private DateTime _nextPollUtc = DateTime.MinValue;
     /// <summary>Пауза опроса: 0 — в норме, растёт при провалах.</summary>

@@ -20,7 +20,7 @@ public static class AgentResumeTask
 
     private static readonly LogService _log = LogService.Instance;
 
-    private static string OwnExePath => Environment.ProcessPath
+    internal static string OwnExePath => Environment.ProcessPath
         ?? Path.Combine(AppContext.BaseDirectory, "Lanmerex.exe");
 
     /// <summary>Подготовить XML-файл и команду schtasks для задачи под SYSTEM: возвращает команду
@@ -233,7 +233,7 @@ public static class AgentResumeTask
         .Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
         .Replace("\"", "&quot;").Replace("'", "&apos;");
 
-    private static string Shorten(string text)
+    internal static string Shorten(string text)
         => text.Length > 160 ? text[..160] + "…" : text;
 
     /// <summary>

@@ -50,14 +50,13 @@ public sealed class AppInstallerService
     /// <summary>NSIS-деинсталлятор копирует себя в TEMP и сразу выходит: столько ждём, пока уйдёт запись.</summary>
     private static readonly TimeSpan EntryGoneWait = TimeSpan.FromMinutes(3);
 
-    // Redirects are followed by hand so that every hop is checked against the allowed hosts.
     private static readonly HttpClient Http = CreateHttp();
 
     private readonly LogService _log = LogService.Instance;
 
     private static HttpClient CreateHttp()
     {
-        var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var http = new HttpClient();
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Lanmerex");
         return http;
     }
@@ -183,38 +182,26 @@ public sealed class AppInstallerService
         var directory = InstallersDirectories[0];
         Directory.CreateDirectory(directory);
         var target = Path.Combine(directory, Path.GetFileName(fileName));
-        var current = new Uri(url.Trim());
-        for (var hop = 0; ; hop++)
+        using var response = await Http.GetAsync(url.Trim(), HttpCompletionOption.ResponseHeadersRead, ct);
+        response.EnsureSuccessStatusCode();
+        var total = response.Content.Headers.ContentLength ?? -1;
+        var part = target + ".part";
+        await using (var source = await response.Content.ReadAsStreamAsync(ct))
+        await using (var file = File.Create(part))
         {
-            using var response = await Http.GetAsync(current, HttpCompletionOption.ResponseHeadersRead, ct);
-            if ((int)response.StatusCode is >= 300 and < 400 && response.Headers.Location is { } location)
+            var buffer = new byte[81920];
+            long done = 0;
+            int read;
+            while ((read = await source.ReadAsync(buffer, ct)) > 0)
             {
-                current = location.IsAbsoluteUri ? location : new Uri(current, location);
-                if (hop >= 5) throw new InvalidOperationException("слишком много перенаправлений");
-                if (!IsAllowedUrl(current.AbsoluteUri))
-                    throw new InvalidOperationException("ссылка перенаправила на недопустимый адрес: " + current.GetLeftPart(UriPartial.Path));
-                continue;
+                await file.WriteAsync(buffer.AsMemory(0, read), ct);
+                done += read;
+                progress.Report((done, total));
             }
-            response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength ?? -1;
-            var part = target + ".part";
-            await using (var source = await response.Content.ReadAsStreamAsync(ct))
-            await using (var file = File.Create(part))
-            {
-                var buffer = new byte[81920];
-                long done = 0;
-                int read;
-                while ((read = await source.ReadAsync(buffer, ct)) > 0)
-                {
-                    await file.WriteAsync(buffer.AsMemory(0, read), ct);
-                    done += read;
-                    progress.Report((done, total));
-                }
-            }
-            File.Move(part, target, overwrite: true);
-            _log.Info($"Скачан установщик {Path.GetFileName(target)} с {current.Host}");
-            return target;
         }
+        File.Move(part, target, overwrite: true);
+        _log.Info($"Скачан установщик {Path.GetFileName(target)} с {new Uri(url.Trim()).Host}");
+        return target;
     }
 
     /// <summary>

@@ -32,6 +32,17 @@ public sealed class ConfigManager
 
     public bool HasBusiness => GetBusiness() is not null;
 
+    /// <summary>Бизнес сохранён: слежение за авариями и открытое окно настроек берут новый.</summary>
+    public static event Action<int>? BusinessChanged;
+
+    /// <summary>Бизнес, присланный MARS (business:&lt;номер&gt;), — в settings.json; ошибка записи уходит вызывающему.</summary>
+    public static void SaveBusiness(int business)
+    {
+        AppPaths.EnsureDataDirectory();
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(new Settings(business)));
+        BusinessChanged?.Invoke(business);
+    }
+
     /// <summary>Бизнесы для слежения за авариями: назначенный или, пока его нет, оба.</summary>
     public IReadOnlySet<int> Businesses => GetBusiness() is int id ? new HashSet<int> { id } : NorlalorBusiness.Both;
 

@@ -21,8 +21,6 @@ public static class InstallerHash
             .Select(p => p[Key.Length..].Trim().ToLowerInvariant()).ToList();
         var joined = string.Join("|", rest);
         if (pins.Count == 0) return (joined, "", null);
-        // Two different pins in one command leave no way to tell which one MARS meant.
-        if (pins.Distinct().Count() > 1) return (joined, "", "sha256 указан в команде дважды и по-разному");
         var pin = pins[0];
         if (pin.Length != 64 || !pin.All(Uri.IsHexDigit))
             return (joined, "", "sha256 должен состоять из 64 шестнадцатеричных знаков");

@@ -14,7 +14,7 @@ namespace Lanmerex.Services;
 /// </summary>
 public static class KktModuleLoader
 {
-    private sealed class Manifest
+    internal sealed class Manifest
     {
         public string Entry { get; set; } = null!;
     }
@@ -60,7 +60,7 @@ public static class KktModuleLoader
     public static string ModuleDir =>
         Path.Combine(AppContext.BaseDirectory, "modules", "kkt");
 
-    private static string ManifestPath => Path.Combine(ModuleDir, "module.json");
+    internal static string ManifestPath => Path.Combine(ModuleDir, "module.json");
 
     /// <summary>Установлен ли модуль: есть module.json.</summary>
     public static bool IsInstalled => File.Exists(ManifestPath);

@@ -76,8 +76,9 @@ public static class MarsBridge
     // Агент берёт то, что может только он, в сеансе пользователя: kkt:<sub>[|значение] (модуль ККТ),
     // kktupdate:<url>[|название][|force][|warn=N][|reboot][|sha256=…] (драйвер ставится через окно мастера),
     // lite:<restore|status|check>, night:<status|run|set|ключ=значение…> (настройки — NightSettings.Apply),
-    // appupdate:now и uninstall:/uninstallname:, которые служба оставила (программы
-    // поставлены для пользователя). Строка занимается меткой seen:agent (служба ставит seen:svc),
+    // appupdate:now, business:<номер> (бизнес машины, номер NorlalorBusiness — в settings.json через ConfigManager)
+    // и uninstall:/uninstallname:/removeentry:, которые служба оставила (программы и записи
+    // видны только пользователю). Строка занимается меткой seen:agent (служба ставит seen:svc),
     // ход работы и ответ с временем UTC пишутся в E. Данных команды (payload) в листе нет: модуль ККТ
     // получает null, как у мониторинга и ночного прогона.
 
@@ -85,9 +86,6 @@ public static class MarsBridge
 
     /// <summary>Чаще службы: свежие команды с правами служба оставляет агенту только на 25 с.</summary>
     private static readonly TimeSpan AgentPollPeriod = TimeSpan.FromSeconds(10);
-
-    /// <summary>Как Worker.RefreshHandover: столько после планового времени обновление ждёт агента.</summary>
-    private static readonly TimeSpan RefreshHandover = TimeSpan.FromMinutes(5);
 
     /// <summary>
     /// Служба берёт удаление после 25 с и опрашивает раз в 30–40 с: строка старше этого ею оставлена.
@@ -203,8 +201,11 @@ public static class MarsBridge
                 "night" => NightCommand(arg),
                 "appupdate" when arg.Split('|', 2)[0].Trim().Equals("now", StringComparison.OrdinalIgnoreCase) =>
                     RunRefreshNowAsync,
+                "business" => _ => Task.FromResult(SaveBusiness(arg)),
                 "uninstall" or "uninstallname" when arg.Length > 0 && Lanmerex.Service.Worker.CommandAge(Cell(0)) >= UninstallLeftByService =>
                     cell => RunUninstallAsync(cmd, cell),
+                "removeentry" when arg.Length > 0 && Lanmerex.Service.Worker.CommandAge(Cell(0)) >= UninstallLeftByService =>
+                    _ => Task.FromResult(RemoveEntry(arg)),
                 _ => null,
             };
             if (run is null)
@@ -215,7 +216,7 @@ public static class MarsBridge
             var rowNum = new Dorvilor.Baserow.SheetRow(i + 2, rowId);
             // Commands that install or remove software pass the MARS signature check, as the service's do.
             CommandGate.Result? gate = null;
-            if (action is "kktupdate" or "appupdate" or "uninstall" or "uninstallname")
+            if (action is "kktupdate" or "appupdate" or "uninstall" or "uninstallname" or "removeentry")
             {
                 gate = CommandGate.Check(Cell(3), Cell(0), Cell(2));
                 if (!gate.Allow)
@@ -273,6 +274,17 @@ public static class MarsBridge
             },
             _ => _ => Task.FromResult($"Ошибка: неизвестная команда ночи «{sub}» (есть status, run, set|ключ=значение…)"),
         };
+    }
+
+    /// <summary>business:&lt;номер&gt; — бизнес машины из MARS; слежение за авариями и окно настроек берут его из settings.json.</summary>
+    private static string SaveBusiness(string arg)
+    {
+        if (!int.TryParse(arg, out var id))
+        {
+            return $"Ошибка: номер бизнеса должен быть числом (business:<номер>), получено «{arg}»";
+        }
+        ConfigManager.SaveBusiness(id);
+        return "Бизнес машины: " + NorlalorBusiness.Label(id);
     }
 
     /// <summary>Занять строку меткой агента и убедиться, что служба не заняла её первой (как Worker.ClaimRowAsync).</summary>
@@ -400,7 +412,7 @@ public static class MarsBridge
     private static void CheckAgentRefreshPlan()
     {
         var plan = AppRefreshService.Read();
-        if (plan is null || !AppRefreshService.IsDue(plan, out _) || DateTime.Now >= plan.RunAt + RefreshHandover)
+        if (plan is null || !AppRefreshService.IsDue(plan, out _) || DateTime.Now >= plan.RunAt + Lanmerex.Service.Worker.RefreshHandover)
         {
             return;
         }
@@ -473,6 +485,14 @@ public static class MarsBridge
             }
             return string.Join(" | ", results);
         });
+    }
+
+    /// <summary>removeentry:, которую служба оставила (запись видна только пользователю), — как Worker.HandleRemoveEntry.</summary>
+    private static string RemoveEntry(string name)
+    {
+        var (_, answer) = new AppInstallerService().RemoveOrphanEntry(name);
+        LogService.Instance.Info(answer);
+        return answer;
     }
 
     /// <summary>Деинсталлятор ждёт человека: агент и так в сеансе пользователя — открывает его окно сам.</summary>

@@ -32,13 +32,10 @@ public static class NightUpdate
     {
         try
         {
-            var manifest = Path.Combine(KktModuleLoader.ModuleDir, "module.json");
-            if (!File.Exists(manifest)) return "";
-            // The same entry KktModuleLoader loads; a blank one means its default dll.
-            using var json = JsonDocument.Parse(File.ReadAllText(manifest));
-            var entry = json.RootElement.EnumerateObject()
-                .FirstOrDefault(p => p.Name.Equals("Entry", StringComparison.OrdinalIgnoreCase)).Value;
-            var name = entry.ValueKind == JsonValueKind.String ? Path.GetFileName(entry.GetString()!.Trim()) : "";
+            // The same entry KktModuleLoader loads (without loading it); a blank one means its default dll.
+            var manifest = JsonSerializer.Deserialize<KktModuleLoader.Manifest>(
+                File.ReadAllText(KktModuleLoader.ManifestPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            var name = Path.GetFileName(manifest?.Entry?.Trim() ?? "");
             var dll = Path.Combine(KktModuleLoader.ModuleDir, name.Length > 0 ? name : "Lanmerex.Kkt.dll");
             return File.Exists(dll) ? Normalize(FileVersionInfo.GetVersionInfo(dll).ProductVersion) : "";
         }

@@ -30,9 +30,6 @@ public sealed class ScheduleService
 
     private static readonly LogService _log = LogService.Instance;
 
-    private static string OwnExePath => Environment.ProcessPath
-        ?? Path.Combine(AppContext.BaseDirectory, "Lanmerex.exe");
-
     /// <summary>Выполнить schedule:… Ответ — для столбца E.</summary>
     public (bool Ok, string Answer) Execute(string arg)
     {
@@ -69,7 +66,7 @@ public sealed class ScheduleService
         if (verb == "remove")
         {
             var (code, output) = AgentResumeTask.RunConsole($"schtasks /Delete /TN \"{name}\" /F");
-            var removed = code == 0 ? $"Снято расписание: {what}" : $"Ошибка: расписание {what} не снято (код {code}): {Shorten(output)}";
+            var removed = code == 0 ? $"Снято расписание: {what}" : $"Ошибка: расписание {what} не снято (код {code}): {AgentResumeTask.Shorten(output)}";
             _log.Info(removed);
             return (code == 0, removed);
         }
@@ -136,16 +133,16 @@ public sealed class ScheduleService
                 continue;
             }
             var command = ScheduleTaskXml.CommandOf(xml);
-            var current = string.Equals(Path.GetFileName(command), Path.GetFileName(OwnExePath), StringComparison.OrdinalIgnoreCase)
+            var current = string.Equals(Path.GetFileName(command), Path.GetFileName(AgentResumeTask.OwnExePath), StringComparison.OrdinalIgnoreCase)
                 && xml.Contains(ScheduledSwitch + " " + task.Action, StringComparison.OrdinalIgnoreCase);
-            if (current && !ScheduleTaskXml.PointsToOtherAgent(xml, OwnExePath))
+            if (current && !ScheduleTaskXml.PointsToOtherAgent(xml, AgentResumeTask.OwnExePath))
             {
                 continue;
             }
             var (ok, why) = CreateTask(task.Name, task.Action, task.Days, task.Time);
             if (ok)
             {
-                _log.Info($"Расписание «{task.Name}» переведено на {OwnExePath} (было: {command})");
+                _log.Info($"Расписание «{task.Name}» переведено на {AgentResumeTask.OwnExePath} (было: {command})");
             }
             else
             {
@@ -192,7 +189,7 @@ public sealed class ScheduleService
         var (code, output) = AgentResumeTask.RunConsole("schtasks /Query /FO CSV /NH");
         if (code != 0)
         {
-            error = $"schtasks, код {code}: {Shorten(output)}";
+            error = $"schtasks, код {code}: {AgentResumeTask.Shorten(output)}";
             return null;
         }
         var result = new List<ScheduledTask>();
@@ -222,9 +219,9 @@ public sealed class ScheduleService
         try
         {
             // XML-декларация UTF-16 — файл пишется в UTF-16 с BOM.
-            File.WriteAllText(xmlPath, BuildXml(action, days, time, OwnExePath), new System.Text.UnicodeEncoding());
+            File.WriteAllText(xmlPath, BuildXml(action, days, time, AgentResumeTask.OwnExePath), new System.Text.UnicodeEncoding());
             var (code, output) = AgentResumeTask.RunConsole($"schtasks /Create /TN \"{name}\" /XML \"{xmlPath}\" /F");
-            return code == 0 ? (true, "") : (false, $"код {code}: {Shorten(output)}");
+            return code == 0 ? (true, "") : (false, $"код {code}: {AgentResumeTask.Shorten(output)}");
         }
         catch (Exception ex)
         {
@@ -256,6 +253,4 @@ public sealed class ScheduleService
 
     private static (int Code, string Output) Shutdown(string mode, string comment)
         => AgentResumeTask.RunConsole($"\"{CleanupService.SystemTool("shutdown.exe")}\" {mode} /f /t 60 /c \"{comment}\"");
-
-    private static string Shorten(string text) => text.Length > 160 ? text[..160] + "…" : text;
 }

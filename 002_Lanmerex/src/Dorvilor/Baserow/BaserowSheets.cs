@@ -58,8 +58,9 @@ namespace Dorvilor.Baserow
         private readonly HttpClient _http = new();
         private readonly Dictionary<string, long> _tables;
         /// <summary>
-        /// Ids of each sheet's rows from its last listing. A row number is written to the row the
-        /// caller last read there, even if rows above it were deleted since.
+        /// Ids of each sheet's rows from its last open listing (the poll's «A2:F»). Bounded reads and
+        /// writes address a row number through it, so the row the poll handed out stays that row even
+        /// if rows above it were deleted since.
         /// </summary>
         private readonly Dictionary<string, long[]> _ids = new();
 
@@ -117,12 +118,22 @@ namespace Dorvilor.Baserow
             return result;
         }
 
-        /// <summary>Строки таблицы из диапазона (без заголовка) с их id в Baserow.</summary>
+        /// <summary>
+        /// Строки таблицы из диапазона (без заголовка) с их id в Baserow. Открытый диапазон («A2:F», «ID»)
+        /// нумерует строки листа заново; ограниченный («D7:D7») находит их по id из той нумерации,
+        /// удалённой строки в ответе нет.
+        /// </summary>
         public async Task<List<(long Row, IList<object> Values)>> ReadRowsAsync(string range)
         {
             var (sheet, col1, col2, row1, row2) = Parse(range);
             var first = Math.Max(row1, 2);
-            return (await ListAsync(sheet)).Skip(first - 2).Take(row2 - first + 1)
+            var rows = await ListAsync(sheet);
+            IEnumerable<FoundRow?> numbered = rows;
+            lock (_ids)
+                if (row2 == int.MaxValue) _ids[sheet] = rows.Select(r => r.Id).ToArray();
+                else if (_ids.TryGetValue(sheet, out var known))
+                    numbered = known.Select(id => rows.Find(r => r.Id == id)).Concat(rows.Skip(known.Length));
+            return numbered.Skip(first - 2).Take(row2 - first + 1).OfType<FoundRow>()
                 .Select(r => (r.Id, Slice(r.Cells, col1, col2))).ToList();
         }
 
@@ -197,7 +208,7 @@ namespace Dorvilor.Baserow
             return fields;
         }
 
-        /// <summary>Id строки листа с номером <paramref name="num"/>: из последнего чтения листа, иначе читает заново.</summary>
+        /// <summary>Id строки листа с номером <paramref name="num"/>: из последнего открытого чтения листа, иначе читает заново.</summary>
         private async Task<long?> RowIdAsync(string sheet, int num)
         {
             if (num < 2) return null;
@@ -219,7 +230,6 @@ namespace Dorvilor.Baserow
                     rows.Add(new FoundRow(r.GetProperty("id").GetInt64(), headers.Select(h => Text(r, h)).ToArray()));
                 if (!json.TryGetProperty("next", out var next) || next.ValueKind == JsonValueKind.Null) break;
             }
-            lock (_ids) _ids[sheet] = rows.Select(r => r.Id).ToArray();
             return rows;
         }
 
