@@ -245,7 +245,7 @@ public sealed class AppInstallerService
         }
         if (needsUser) return (false, $"«{title}»: установщик ждёт ответа человека — тихая попытка прервана.");
         if (code is null) return (false, $"«{title}»: установка не закончилась за {InstallTimeout.TotalMinutes:0} мин — установщик снят.");
-        return IsSuccessCode(code.Value)
+        return KktUpdaterService.IsSuccessCode(code.Value)
             ? (true, $"«{title}» установлена" + (code == 0 ? "." : $" (код {code}: нужна перезагрузка)."))
             : (false, $"«{title}»: установщик завершился с кодом {code}.");
     }
@@ -276,7 +276,7 @@ public sealed class AppInstallerService
                 var (code, needsUser) = await RunSilentAsync(command.Value.File, command.Value.Arguments, false, UninstallTimeout);
                 if (needsUser) waiting.Add(entry.Name);
                 else if (code is null) failed.Add($"{entry.Name} — не закончилось за {UninstallTimeout.TotalMinutes:0} мин");
-                else if (!IsSuccessCode(code.Value)) failed.Add($"{entry.Name} — код {code}");
+                else if (!KktUpdaterService.IsSuccessCode(code.Value)) failed.Add($"{entry.Name} — код {code}");
                 else if (await EntryGoneAsync(entry)) removed.Add(entry.Name);
                 else failed.Add(entry.Name + " — деинсталлятор завершился, а программа осталась в списке");
             }
@@ -342,8 +342,6 @@ public sealed class AppInstallerService
         ? displayName.Equals(k[1..].Trim(), StringComparison.OrdinalIgnoreCase)
         : k.Trim().Length > 0 && displayName.Contains(k.Trim(), StringComparison.OrdinalIgnoreCase));
 
-    private static bool IsSuccessCode(int code) => code is 0 or 1641 or 3010;
-
     private static string KindName(Kind kind) => kind == Kind.Inno ? "Inno Setup" : kind.ToString().ToUpperInvariant();
 
     /// <summary>Вид установщика: MSI по расширению, NSIS и Inno Setup — по подписи в начале файла.</summary>
@@ -382,7 +380,7 @@ public sealed class AppInstallerService
         {
             if (DateTime.UtcNow > until)
             {
-                Kill(process);
+                KktUpdaterService.KillTree(process);
                 return (null, false);
             }
             bool shown;
@@ -391,18 +389,12 @@ public sealed class AppInstallerService
             windowSince = shown ? windowSince ?? DateTime.UtcNow : null;
             if (windowSince != null && DateTime.UtcNow - windowSince > PersonWait)
             {
-                Kill(process);
+                KktUpdaterService.KillTree(process);
                 return (null, true);
             }
             await Task.Delay(TimeSpan.FromSeconds(2));
         }
         return (process.ExitCode, false);
-    }
-
-    private static void Kill(Process process)
-    {
-        try { process.Kill(entireProcessTree: true); }
-        catch { /* уже вышел */ }
     }
 
     /// <summary>Тихая команда удаления: QuietUninstallString, msiexec /x или ключи NSIS/Inno.</summary>

@@ -397,7 +397,7 @@ public sealed class KktUpdaterService
     /// 0 is success. 1641 and 3010 are the Windows Installer codes for success with a reboot
     /// started or required.
     /// </summary>
-    private static bool IsSuccessCode(int code) => code is 0 or 1641 or 3010;
+    internal static bool IsSuccessCode(int code) => code is 0 or 1641 or 3010;
 
     private async Task<(bool Ok, string What)> InstallAsync(UpdatePackage p, UpdateOptions options, CancellationToken ct)
     {
@@ -760,7 +760,7 @@ public sealed class KktUpdaterService
         return proc.ExitCode;
     }
 
-    private static void KillTree(System.Diagnostics.Process proc)
+    internal static void KillTree(System.Diagnostics.Process proc)
     {
         try { proc.Kill(true); }
         catch { }

@@ -203,7 +203,7 @@ public static class MarsBridge
                     RunRefreshNowAsync,
                 "business" => _ => Task.FromResult(SaveBusiness(arg)),
                 "uninstall" or "uninstallname" when arg.Length > 0 && Lanmerex.Service.Worker.CommandAge(Cell(0)) >= UninstallLeftByService =>
-                    cell => RunUninstallAsync(cmd, cell),
+                    cell => RunUninstallAsync(action, arg, cell),
                 "removeentry" when arg.Length > 0 && Lanmerex.Service.Worker.CommandAge(Cell(0)) >= UninstallLeftByService =>
                     _ => Task.FromResult(RemoveEntry(arg)),
                 _ => null,
@@ -447,10 +447,9 @@ public static class MarsBridge
     }
 
     /// <summary>uninstall:/uninstallname:, которые служба оставила: удаление по очереди, итог — после всех.</summary>
-    private static Task<string> RunUninstallAsync(string cmd, AgentCell cell)
+    private static Task<string> RunUninstallAsync(string action, string arg, AgentCell cell)
     {
-        var prefix = cmd.StartsWith("uninstallname:", StringComparison.OrdinalIgnoreCase) ? "uninstallname" : "uninstall";
-        var (requests, error) = AppInstallerService.ParseUninstallCommand(prefix, cmd.Substring(prefix.Length + 1));
+        var (requests, error) = AppInstallerService.ParseUninstallCommand(action, arg);
         if (error is not null)
         {
             return Task.FromResult("Ошибка: " + error);

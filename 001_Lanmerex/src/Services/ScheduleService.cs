@@ -54,12 +54,11 @@ public sealed class ScheduleService
         {
             return (false, "Ошибка: " + dayError);
         }
-        var m = Regex.Match(parts[3], @"^(\d{1,2}):(\d{2})$");
-        if (!m.Success || int.Parse(m.Groups[1].Value) > 23 || int.Parse(m.Groups[2].Value) > 59)
+        if (!NightSettings.TryParseTime(parts[3], out var at))
         {
             return (false, $"Ошибка: не понял время «{parts[3]}»: ожидается ЧЧ:ММ, например 03:30");
         }
-        var time = $"{int.Parse(m.Groups[1].Value):00}:{m.Groups[2].Value}";
+        var time = at.ToString(@"hh\:mm");
         var name = $"{TaskPrefix}{action}_{slug}_{time.Replace(":", "")}";
         var what = $"{action} {days} {time}";
 

@@ -132,7 +132,11 @@ namespace Dorvilor.Baserow
             lock (_ids)
                 if (row2 == int.MaxValue) _ids[sheet] = rows.Select(r => r.Id).ToArray();
                 else if (_ids.TryGetValue(sheet, out var known))
-                    numbered = known.Select(id => rows.Find(r => r.Id == id)).Concat(rows.Skip(known.Length));
+                {
+                    // By id, not a scan per row: the sheet is shared by every desk and keeps growing.
+                    var byId = rows.ToDictionary(r => r.Id);
+                    numbered = known.Select(id => byId.GetValueOrDefault(id)).Concat(rows.Skip(known.Length));
+                }
             return numbered.Skip(first - 2).Take(row2 - first + 1).OfType<FoundRow>()
                 .Select(r => (r.Id, Slice(r.Cells, col1, col2))).ToList();
         }
