@@ -1,9 +1,6 @@
 using Dorvilor.Baserow;
 using Xunit;
 
-// Tests share the data folder (%ProgramData%\Lanmerex) and static state of the agent.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Lanmerex.Tests;
 
 public class AgentCommandTextTests

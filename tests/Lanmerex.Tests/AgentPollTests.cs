@@ -1,5 +1,6 @@
 using Lanmerex.Services;
 using Xunit;
+using static Lanmerex.Tests.WorkerRun;
 
 namespace Lanmerex.Tests;
 
@@ -9,16 +10,8 @@ namespace Lanmerex.Tests;
 /// </summary>
 public class AgentPollTests
 {
-    private const string Stamp = @" \(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d UTC\)$";
-
     private static Task<long> AddCommandAsync(string command, string mark = "", int secondsAgo = 0) =>
-        BaserowStandIn.AddRowAsync("MARS_Commands", new Dictionary<string, string>
-        {
-            ["Время"] = DateTime.UtcNow.AddSeconds(-secondsAgo).ToString("yyyy-MM-dd HH:mm:ss"),
-            ["Компьютер"] = Environment.MachineName,
-            ["Команда"] = command,
-            ["Отметка"] = mark,
-        });
+        AddAsync(command, Environment.MachineName, Stamp(TimeSpan.FromSeconds(secondsAgo)), mark);
 
     private static async Task<(string Mark, string Answer)> RowAsync(long id)
     {
@@ -40,33 +33,25 @@ public class AgentPollTests
         Assert.Equal(("seen:svc", ""), await RowAsync(taken));
         var (mark, answer) = await RowAsync(noUrl);
         Assert.Equal("seen:agent", mark);
-        Assert.Matches("^Ошибка: не указана ссылка на установщик драйвера ККТ" + Stamp, answer);
+        Assert.Matches("^Ошибка: не указана ссылка на установщик драйвера ККТ" + AnswerStamp, answer);
     }
 
     [Fact]
     public async Task NightAndLiteRows_AreAnsweredByTheAgent()
     {
-        var saved = File.Exists(NightSettings.FilePath) ? File.ReadAllBytes(NightSettings.FilePath) : null;
-        try
-        {
-            var set = await AddCommandAsync("night:set|time=1:30;budget=45");
-            var bad = await AddCommandAsync("night:set|budget=1");
-            var lite = await AddCommandAsync("lite:status");
-            var unknown = await AddCommandAsync("lite:nosuch");
+        using var saved = new SavedFiles(NightSettings.FilePath);
+        var set = await AddCommandAsync("night:set|time=1:30;budget=45");
+        var bad = await AddCommandAsync("night:set|budget=1");
+        var lite = await AddCommandAsync("lite:status");
+        var unknown = await AddCommandAsync("lite:nosuch");
 
-            await PollAsync();
+        await PollAsync();
 
-            Assert.Matches(@"^NIGHT:enabled=0\|time=01:30\|shutdown=0\|shutdownat=01:00\|budget=45\|update=1\|source=mars" + Stamp, (await RowAsync(set)).Answer);
-            Assert.Equal(("01:30", 45), (NightSettings.Load().Time, NightSettings.Load().BudgetMinutes));
-            Assert.Matches("^Ошибка: budget=1: нужно от 5 до 300 минут" + Stamp, (await RowAsync(bad)).Answer);
-            Assert.Matches(@"^LITE:state=\w+\|version=" , (await RowAsync(lite)).Answer);
-            Assert.Matches("^Ошибка: неизвестная команда lite «nosuch»", (await RowAsync(unknown)).Answer);
-        }
-        finally
-        {
-            if (saved is null) File.Delete(NightSettings.FilePath);
-            else File.WriteAllBytes(NightSettings.FilePath, saved);
-        }
+        Assert.Matches(@"^NIGHT:enabled=0\|time=01:30\|shutdown=0\|shutdownat=01:00\|budget=45\|update=1\|source=mars" + AnswerStamp, (await RowAsync(set)).Answer);
+        Assert.Equal(("01:30", 45), (NightSettings.Load().Time, NightSettings.Load().BudgetMinutes));
+        Assert.Matches("^Ошибка: budget=1: нужно от 5 до 300 минут" + AnswerStamp, (await RowAsync(bad)).Answer);
+        Assert.Matches(@"^LITE:state=\w+\|version=" , (await RowAsync(lite)).Answer);
+        Assert.Matches("^Ошибка: неизвестная команда lite «nosuch»", (await RowAsync(unknown)).Answer);
     }
 
     [Fact]
@@ -79,14 +64,13 @@ public class AgentPollTests
 
         Assert.Equal(("", ""), await RowAsync(fresh));
         // No registry here: the entry is not found, as on a machine where it is already gone.
-        Assert.Matches("^Removeentry: записи «Old Cash Program 1.0» в списке программ нет" + Stamp, (await RowAsync(left)).Answer);
+        Assert.Matches("^Removeentry: записи «Old Cash Program 1.0» в списке программ нет" + AnswerStamp, (await RowAsync(left)).Answer);
     }
 
     [Fact]
     public async Task BusinessRow_IsSavedForTheStatusPage_AndANonNumberIsRefused()
     {
-        var path = AppPaths.Flag("settings.json");
-        var saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        using var saved = new SavedFiles(AppPaths.Flag("settings.json"));
         int? raised = null;
         Action<int> changed = id => raised = id;
         ConfigManager.BusinessChanged += changed;
@@ -97,15 +81,13 @@ public class AgentPollTests
 
             await PollAsync();
 
-            Assert.Matches("^Бизнес машины: Дринкит" + Stamp, (await RowAsync(business)).Answer);
+            Assert.Matches("^Бизнес машины: Дринкит" + AnswerStamp, (await RowAsync(business)).Answer);
             Assert.Equal<(int?, int?)>((1, 1), (new ConfigManager().GetBusiness(), raised));
-            Assert.Matches(@"^Ошибка: номер бизнеса должен быть числом \(business:<номер>\), получено «Дринкит»" + Stamp, (await RowAsync(bad)).Answer);
+            Assert.Matches(@"^Ошибка: номер бизнеса должен быть числом \(business:<номер>\), получено «Дринкит»" + AnswerStamp, (await RowAsync(bad)).Answer);
         }
         finally
         {
             ConfigManager.BusinessChanged -= changed;
-            if (saved is null) File.Delete(path);
-            else File.WriteAllBytes(path, saved);
         }
     }
 }

@@ -7,6 +7,10 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Xunit;
+
+// Tests share the data folder (%ProgramData%\Lanmerex) and static state of the agent.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Lanmerex.Tests;
 
@@ -35,10 +39,7 @@ public static class BaserowStandIn
     [ModuleInitializer]
     internal static void Start()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
+        Url = FreeUrl();
         var config = Path.Combine(AppContext.BaseDirectory, "baserow.json");
         File.WriteAllText(config, JsonSerializer.Serialize(new { url = Url, token = Token, tables = Tables }));
 
@@ -58,6 +59,16 @@ public static class BaserowStandIn
 
         _http = new HttpClient { BaseAddress = new Uri(Url + "/") };
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Token", Token);
+    }
+
+    /// <summary>An address on 127.0.0.1 with a port that is free now.</summary>
+    internal static string FreeUrl()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        return url;
     }
 
     private static string Rows(string sheet, string tail = "") =>

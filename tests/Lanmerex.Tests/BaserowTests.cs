@@ -56,8 +56,7 @@ public class BaserowTests
         var machine = "KASSA-" + Guid.NewGuid().ToString("N")[..6];
         var ids = new List<long>();
         foreach (var command in new[] { "ping:1", "ping:2", "ping:3" })
-            ids.Add(await BaserowStandIn.AddRowAsync("MARS_Commands",
-                new Dictionary<string, string> { ["Время"] = "2025-01-01 10:00:00", ["Компьютер"] = machine, ["Команда"] = command }));
+            ids.Add(await WorkerRun.AddAsync(command, machine, "2025-01-01 10:00:00"));
         var sheets = new AgentSheets();
 
         var rows = (await sheets.ReadRowsAsync("MARS_Commands!A2:F"))!;

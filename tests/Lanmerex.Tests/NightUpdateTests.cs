@@ -19,8 +19,7 @@ public class NightUpdateTests
     [Fact]
     public async Task TickAsync_InstallsOnlyDifferingInstalledPackagesOncePerNight()
     {
-        var files = new[] { NightSettings.FilePath, NightState.FilePath, ModuleRemoval.KktRemovedFlag };
-        var saved = files.ToDictionary(f => f, f => File.Exists(f) ? File.ReadAllBytes(f) : null);
+        using var saved = new SavedFiles(NightSettings.FilePath, NightState.FilePath, ModuleRemoval.KktRemovedFlag);
         var rows = new List<long>();
         try
         {
@@ -72,11 +71,6 @@ public class NightUpdateTests
         finally
         {
             foreach (var id in rows) await BaserowStandIn.DeleteRowAsync("MARS_Releases", id);
-            foreach (var (file, bytes) in saved)
-            {
-                if (bytes == null) File.Delete(file);
-                else File.WriteAllBytes(file, bytes);
-            }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Lanmerex.Services;
 using Xunit;
@@ -60,11 +59,7 @@ public class NorlalorStatusServiceTests
 
         public Site(Dictionary<string, string> files)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}";
+            Url = BaserowStandIn.FreeUrl();
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             _ = Task.Run(async () =>

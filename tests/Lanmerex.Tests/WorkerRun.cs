@@ -5,11 +5,13 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Lanmerex.Tests;
 
-/// <summary>The watchdog service in-process, as Program.RunService hosts it, against the Baserow stand-in.</summary>
+/// <summary>MARS_Commands rows for the poll tests, and the watchdog service in-process, as Program.RunService hosts it, against the Baserow stand-in.</summary>
 internal static class WorkerRun
 {
     public const string Sheet = "MARS_Commands";
-    public static readonly string KeyPath = Path.Combine(AppPaths.SecureDirectory, "command.key");
+
+    /// <summary>How the program ends a final answer in column E.</summary>
+    public const string AnswerStamp = @" \(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d UTC\)$";
 
     public static string Stamp(TimeSpan ago) => (DateTime.UtcNow - ago).ToString("yyyy-MM-dd HH:mm:ss");
 
@@ -24,7 +26,7 @@ internal static class WorkerRun
     {
         foreach (var row in await BaserowStandIn.RowsAsync(Sheet))
             await BaserowStandIn.DeleteRowAsync(Sheet, long.Parse(row["id"]));
-        if (File.Exists(KeyPath)) File.Delete(KeyPath);
+        if (File.Exists(CommandGateTests.KeyPath)) File.Delete(CommandGateTests.KeyPath);
     }
 
     /// <summary>Runs the Worker until every row in <paramref name="answered"/> has its final, stamped answer (90 s at most).</summary>
@@ -36,7 +38,7 @@ internal static class WorkerRun
             ["CommandsPollSeconds"] = "10",
         }).Build();
         // Between 00:00 and 06:00 the default night window is open and the Worker's night update writes its state.
-        var nightState = File.Exists(NightState.FilePath) ? File.ReadAllBytes(NightState.FilePath) : null;
+        using var nightState = new SavedFiles(NightState.FilePath);
         using var worker = new Worker(NullLogger<Worker>.Instance, config);
         using var stop = new CancellationTokenSource();
         await worker.StartAsync(stop.Token);
@@ -55,8 +57,6 @@ internal static class WorkerRun
         {
             stop.Cancel();
             await worker.StopAsync(CancellationToken.None);
-            if (nightState == null) File.Delete(NightState.FilePath);
-            else File.WriteAllBytes(NightState.FilePath, nightState);
         }
     }
 }

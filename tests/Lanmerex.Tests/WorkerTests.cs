@@ -11,7 +11,7 @@ public class WorkerTests
     {
         Assert.Equal("seen:svc", row["Отметка"]);
         Assert.StartsWith(start, row["Ответ"]);
-        Assert.Matches(@"\(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d UTC\)$", row["Ответ"]);
+        Assert.Matches(AnswerStamp, row["Ответ"]);
     }
 
     [Fact]
@@ -62,23 +62,14 @@ public class WorkerTests
         await ResetAsync();
         var me = Environment.MachineName;
         var old = Stamp(TimeSpan.FromMinutes(1));
-        Directory.CreateDirectory(AppPaths.SecureDirectory);
-        File.WriteAllText(KeyPath, "worker-test-key");
-        try
-        {
-            var unsigned = await AddAsync("tweak:nosuch:on", me, old);
-            var command = "tweak:nosuch2:on";
-            var signed = await AddAsync(command, me, old, mark: CommandGateTests.Sign("worker-test-key", old, command));
+        using var key = CommandGateTests.WithKey("worker-test-key");
+        var unsigned = await AddAsync("tweak:nosuch:on", me, old);
+        var command = "tweak:nosuch2:on";
+        var signed = await AddAsync(command, me, old, mark: CommandGateTests.Sign("worker-test-key", old, command));
 
-            var rows = await RunAsync(unsigned, signed);
+        var rows = await RunAsync(unsigned, signed);
 
-            AssertAnswered(rows[unsigned], "Не выполнена: строгий режим: команда без подписи");
-            AssertAnswered(rows[signed], "Ошибка: настройки «nosuch2» нет");
-        }
-        finally
-        {
-            File.Delete(KeyPath);
-            File.Delete(Path.Combine(AppPaths.SecureDirectory, "state", "command-signatures.txt"));
-        }
+        AssertAnswered(rows[unsigned], "Не выполнена: строгий режим: команда без подписи");
+        AssertAnswered(rows[signed], "Ошибка: настройки «nosuch2» нет");
     }
 }
