@@ -55,16 +55,18 @@ public class AgentPollTests
     }
 
     [Fact]
-    public async Task RemoveEntryRow_IsTakenOnlyOnceTheServiceLeftIt()
+    public async Task UninstallAndRemoveEntryRows_AreTakenOnlyOnceTheServiceLeftThem()
     {
         var fresh = await AddCommandAsync("removeentry:Old Cash Program 1.0");
         var left = await AddCommandAsync("removeentry:Old Cash Program 1.0", secondsAgo: 120);
+        var uninstall = await AddCommandAsync("uninstallname:Old Cash Program 1.0", secondsAgo: 120);
 
         await PollAsync();
 
         Assert.Equal(("", ""), await RowAsync(fresh));
         // No registry here: the entry is not found, as on a machine where it is already gone.
         Assert.Matches("^Removeentry: записи «Old Cash Program 1.0» в списке программ нет" + AnswerStamp, (await RowAsync(left)).Answer);
+        Assert.Matches("^«Old Cash Program 1.0»: среди установленных программ не найдено." + AnswerStamp, (await RowAsync(uninstall)).Answer);
     }
 
     [Fact]
