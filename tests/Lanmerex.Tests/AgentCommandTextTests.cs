@@ -19,6 +19,7 @@ public class AgentCommandTextTests
 
         // Field: separators and control characters replaced.
         Assert.Equal("a&b/c", AgentCommandText.Field("a&&b|c\n"));
+        Assert.Equal("a&b&c", AgentCommandText.Field("a&&&b&&&&c"));
 
         // UninstallNameCommand: refuses names that break the protocol.
         Assert.Equal("uninstallname:Foo App|Foo App", AgentCommandText.UninstallNameCommand(" Foo App "));

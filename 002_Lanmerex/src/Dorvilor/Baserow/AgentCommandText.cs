@@ -53,10 +53,11 @@ namespace Dorvilor.Baserow
         /// '|' — на '/', управляющие символы — на пробел.</summary>
         public static string Field(string text)
         {
-            // "&&" is replaced before single characters are mapped. E.g. "a&&b|c\n" becomes
-            // "a&b/c" after trimming.
-            var cleaned = new string((text ?? "")
-                .Replace(BatchSeparator, "&")
+            // "&&" is replaced until none is left ("a&&&b" would keep one after a single pass),
+            // before single characters are mapped. E.g. "a&&b|c\n" becomes "a&b/c" after trimming.
+            var joined = text ?? "";
+            while (joined.Contains(BatchSeparator)) joined = joined.Replace(BatchSeparator, "&");
+            var cleaned = new string(joined
                 .Replace('|', '/')
                 .Select(c => char.IsControl(c) ? ' ' : c)
                 .ToArray());
