@@ -141,10 +141,12 @@ namespace Lanmerex
                 if (string.IsNullOrEmpty(exe)) return;
 
                 LogService.Instance.Warn($"Перезапуск после сбоя ({recent.Count} из {RelaunchLimit} за {RelaunchWindow.TotalMinutes:0} мин)");
-                // Disposing releases only our handle to the child; the new agent keeps running.
+                // Disposing releases only our handle to the child; the new agent keeps running. The
+                // switch gives it the long mutex wait, since this dying process still holds the mutex.
                 using var _ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = exe,
+                    Arguments = ElevationService.RelaunchSwitch,
                     UseShellExecute = true
                 });
             }

@@ -79,11 +79,11 @@ namespace Lanmerex
                 return 0;
             }
 
-            // После --elevated-restart предыдущий экземпляр может ещё не выйти (ждём до 15 с),
-            // иначе успешный перезапуск уходит в тихий выход.
+            // После --elevated-restart (и перезапуска после сбоя) предыдущий экземпляр может ещё
+            // не выйти (ждём до 15 с), иначе успешный перезапуск уходит в тихий выход.
             bool elevatedRestart = args.Any(a => string.Equals(a, "--elevated-restart", StringComparison.OrdinalIgnoreCase));
-            // 15 s lets the previous elevated instance release the mutex. 1.5 s is normal
-            // start-up.
+            // 15 s lets the previous instance (elevated or crashed) release the mutex. 1.5 s is
+            // normal start-up.
             TimeSpan mutexWait = elevatedRestart ? TimeSpan.FromSeconds(15) : TimeSpan.FromMilliseconds(1500);
 
             // Один экземпляр на машине: повторный запуск показывает уже работающее окно.

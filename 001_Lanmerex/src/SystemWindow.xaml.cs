@@ -98,7 +98,8 @@ public partial class SystemWindow : Window
     private async System.Threading.Tasks.Task RefreshPhysicalDisksAsync()
     {
         // Сведения о накопителях WMI отдаёт медленно, поэтому запрос уходит в фоне,
-        // а индикатор показывается, пока он идёт.
+        // а индикатор показывается, пока он идёт (текст — заново: прошлый сбой мог его сменить).
+        DisksLoadingText.Text = "Читаю сведения о накопителях…";
         DisksLoadingText.Visibility = Visibility.Visible;
         // The await resumes on the UI thread, so _physical, a bound ObservableCollection, is
         // changed only there.
@@ -712,9 +713,11 @@ public partial class SystemWindow : Window
 
     private async void Timeout_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Programmatic fills and changes made while busy are not applied.
+        // Programmatic fills and changes made while busy are not applied; a refused choice is
+        // taken back, so the box shows what Windows has.
         if (_fillingTimeouts || _busy)
         {
+            if (!_fillingTimeouts) await RefreshTimeoutsAsync();
             return;
         }
         if (sender is not ComboBox { Tag: string id } box || box.SelectedItem is not TimeoutOption option)

@@ -258,7 +258,7 @@ public sealed class Worker : BackgroundService
         }
         // Backoff grows from twice the poll period, doubles on each failure and stops at
         // PollBackoffMax. With a 30 s period it goes 60, 120, 240 s, then stays at 300 s.
-        _pollBackoff = _pollBackoff == TimeSpan.Zero ? period + period : TimeSpan.FromTicks(Math.Min((_pollBackoff + _pollBackoff).Ticks, PollBackoffMax.Ticks));
+        _pollBackoff = TimeSpan.FromTicks(Math.Min((_pollBackoff == TimeSpan.Zero ? period + period : _pollBackoff + _pollBackoff).Ticks, PollBackoffMax.Ticks));
         _nextPollUtc = DateTime.UtcNow + _pollBackoff;
         // _lastPollWarnUtc starts at DateTime.MinValue, so the first failure always logs. After
         // that a warning is written at most once a minute, even while failures keep the backoff
@@ -1645,15 +1645,16 @@ public sealed class Worker : BackgroundService
     /// <summary>DORVILOR ID уже работает в указанной сессии?</summary>
     private static (int Id, uint Session)? FindLanmerexInSession(uint sessionId)
     {
+        (int Id, uint Session)? found = null;
         foreach (var process in Process.GetProcessesByName(LanmerexProcessName))
         {
             try
             {
                 // Reading SessionId can throw for a process that has already exited. That process
-                // is skipped.
-                if (process.SessionId == (int)sessionId)
+                // is skipped. After a match the loop goes on only to dispose the rest.
+                if (found == null && process.SessionId == (int)sessionId)
                 {
-                    return (process.Id, sessionId);
+                    found = (process.Id, sessionId);
                 }
             }
             catch
@@ -1667,6 +1668,6 @@ public sealed class Worker : BackgroundService
                 process.Dispose();
             }
         }
-        return null;
+        return found;
     }
 }

@@ -226,7 +226,7 @@ public sealed class CleanupService
         // на время очистки службы обновления останавливаются
         List<string> paused = !dryRun && ElevationService.IsElevated && ids.Contains("wintemp", StringComparer.OrdinalIgnoreCase)
             ? StopServices(UpdateServices) : new List<string>();
-        // The finally block restarts only the services that StopServices actually stopped. This
+        // The finally block restarts only the services that StopServices stopped. This
         // also happens on cancellation or on an exception from a sweep.
         try
         {
@@ -449,7 +449,9 @@ public sealed class CleanupService
         // Any error reading processes counts as not running.
         try
         {
-            return Process.GetProcessesByName(name).Length > 0;
+            var found = Process.GetProcessesByName(name);
+            foreach (var p in found) p.Dispose();
+            return found.Length > 0;
         }
         catch
         {
@@ -869,11 +871,11 @@ public sealed class CleanupService
         yield return (Path.Combine(windows, "Logs", "CBS"), "*.cab");
     }
 
-    /// <summary>Остановить работающие службы; возвращает те, что действительно остановлены.</summary>
+    /// <summary>Остановить работающие службы; возвращает те, что остановлены или ещё останавливаются.</summary>
     private List<string> StopServices(IEnumerable<string> names)
     {
-        // Only services that were running and reached Stopped are returned, so only those are
-        // started again later.
+        // Only services that were running and were asked to stop are returned, so only those are
+        // started again later; a stop slower than the wait is listed too.
         var stopped = new List<string>();
         foreach (string name in names)
         {
@@ -887,8 +889,8 @@ public sealed class CleanupService
                     continue;
                 }
                 service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 stopped.Add(name);
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 _log.Info("Служба " + name + " остановлена на время очистки");
             }
             catch (Exception ex)

@@ -75,15 +75,16 @@ public sealed class DiskService
         try
         {
             var storageByIndex = ReadStorageDetails();
-            var smartByIndex = ReadSmartFailures();
+            var smartByDevice = ReadSmartFailures();
 
             using var searcher = new ManagementObjectSearcher(
                 "SELECT * FROM Win32_DiskDrive");
             foreach (var raw in searcher.Get())
             {
                 using var drive = (ManagementObject)raw;
-                // Index joins the three WMI sources. A disk whose Index is missing or cannot be
-                // converted is skipped rather than shown under a false key.
+                // Index joins the storage subsystem (S.M.A.R.T. joins by PNPDeviceID below). A disk
+                // whose Index is missing or cannot be converted is skipped rather than shown under a
+                // false key.
                 int index = ToInt(drive["Index"]) ?? -1;
                 if (index < 0) continue;
 
@@ -105,7 +106,7 @@ public sealed class DiskService
                 string health = storage.Health ?? "Состояние неизвестно";
                 // A S.M.A.R.T. failure prediction replaces the storage health text entirely. A
                 // disk with no S.M.A.R.T. entry keeps its storage health unchanged.
-                if (smartByIndex.TryGetValue(index, out bool failurePredicted))
+                if (smartByDevice.TryGetValue(drive["PNPDeviceID"]?.ToString() ?? "", out bool failurePredicted))
                     health = failurePredicted
                         ? "S.M.A.R.T.: диск предупреждает о скором отказе!"
                         : health + ", S.M.A.R.T. в норме";
@@ -197,10 +198,10 @@ public sealed class DiskService
         return result;
     }
 
-    /// <summary>Прогноз отказа S.M.A.R.T. по дискам: индекс → спрогнозирован ли отказ.</summary>
-    private Dictionary<int, bool> ReadSmartFailures()
+    /// <summary>Прогноз отказа S.M.A.R.T. по дискам: PNPDeviceID диска → спрогнозирован ли отказ.</summary>
+    private Dictionary<string, bool> ReadSmartFailures()
     {
-        var result = new Dictionary<int, bool>();
+        var result = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         try
         {
             var scope = new ManagementScope(@"\\.\root\wmi");
@@ -210,14 +211,16 @@ public sealed class DiskService
             {
                 using var item = (ManagementObject)raw;
                 string name = item["InstanceName"]?.ToString() ?? "";
-                // Индекс диска — после последнего подчёркивания
+                // Имя — PNPDeviceID диска и номер экземпляра после последнего подчёркивания
                 int u = name.LastIndexOf('_');
-                // A name ending in "_1" maps to disk 1. Names without an underscore or without a
+                // The tail is the instance number (usually 0 on every disk), not the disk index,
+                // so the part before it is the key. Names without an underscore or without a
                 // numeric tail are skipped.
-                if (u < 0 || !int.TryParse(name[(u + 1)..], out int index)) continue;
+                if (u < 0 || !int.TryParse(name[(u + 1)..], out _)) continue;
+                string device = name[..u];
                 // Only a boxed true counts as a predicted failure. Null or any other value is
                 // recorded as no prediction.
-                result[index] = item["PredictFailure"] is true;
+                result[device] = item["PredictFailure"] is true;
             }
         }
         catch (Exception ex)
@@ -279,6 +282,8 @@ public sealed class DiskService
 
             using var process = new Process { StartInfo = startInfo };
             process.Start();
+            // Cancelling ends chkdsk itself, not only the wait for it.
+            using var killOnCancel = ct.Register(() => { try { process.Kill(true); } catch { } });
 
             // Ошибки читаем параллельно, чтобы буфер не заполнился и процесс не завис.
             var stderrTask = process.StandardError.ReadToEndAsync(ct);

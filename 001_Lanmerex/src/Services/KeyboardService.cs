@@ -307,8 +307,10 @@ public sealed partial class KeyboardService
         try
         {
             // An already running TabTip process is reused; only a missing one is started.
-            if (Process.GetProcessesByName("TabTip").Length == 0)
-                Process.Start(new ProcessStartInfo { FileName = TabTipPath, UseShellExecute = true });
+            var running = Process.GetProcessesByName("TabTip");
+            if (running.Length == 0)
+                Process.Start(new ProcessStartInfo { FileName = TabTipPath, UseShellExecute = true })?.Dispose();
+            foreach (var p in running) p.Dispose();
         }
         catch (Exception ex)
         {
@@ -344,8 +346,10 @@ public sealed partial class KeyboardService
 
         try
         {
-            if (Process.GetProcessesByName("osk").Length == 0)
-                Process.Start(new ProcessStartInfo { FileName = OskPath, UseShellExecute = true });
+            var running = Process.GetProcessesByName("osk");
+            if (running.Length == 0)
+                Process.Start(new ProcessStartInfo { FileName = OskPath, UseShellExecute = true })?.Dispose();
+            foreach (var p in running) p.Dispose();
             return (true, "");
         }
         catch (Exception ex)

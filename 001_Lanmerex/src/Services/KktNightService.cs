@@ -283,7 +283,9 @@ public sealed class KktNightService : IDisposable
 
     private async Task MaybePollKkmAsync()
     {
-        if (DateTime.Now - _lastKkmPoll < KkmPollPeriod) return;
+        // The stamp is taken a moment into a tick, so the next tick comes a little under a period
+        // later; a few seconds' slack keeps every tick's poll.
+        if (DateTime.Now - _lastKkmPoll < KkmPollPeriod - TimeSpan.FromSeconds(5)) return;
         if (LiteTakeover.IsLiteActive) return;
         if (KktModuleLoader.LoadedModule is null) return;          // модуль не загружен — ради прозвона не подгружаем
         if (KktRemoteService.IsBusy) return;                       // идёт работа с кассой из MARS

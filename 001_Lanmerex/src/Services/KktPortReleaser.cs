@@ -227,13 +227,15 @@ public static class KktPortReleaser
     /// <summary>Запущен ли процесс из этого файла, — чтобы не поднять программу второй раз.</summary>
     private static bool IsRunning(string exePath)
     {
+        var running = false;
         foreach (var p in System.Diagnostics.Process.GetProcesses())
         {
             try
             {
-                if (string.Equals(ProcessMatcher.TryGetExePath(p), exePath, StringComparison.OrdinalIgnoreCase))
+                // After a match the loop goes on only to dispose the rest of the snapshot.
+                if (!running && string.Equals(ProcessMatcher.TryGetExePath(p), exePath, StringComparison.OrdinalIgnoreCase))
                 {
-                    return true;
+                    running = true;
                 }
             }
             catch
@@ -247,7 +249,7 @@ public static class KktPortReleaser
             }
         }
 
-        return false;
+        return running;
     }
 
     /// <summary>

@@ -21,10 +21,11 @@ public static class KktUpdateCommand
         var parts = main.Split('|', StringSplitOptions.TrimEntries);
 
         // The first field counts as a URL only if it starts with "http", otherwise it is empty.
-        // The second is a title unless it is empty or looks like a key=value option.
+        // The second is a title unless it is empty, a bare flag or looks like a key=value option.
         return new Request(
             parts.Length > 0 && parts[0].StartsWith("http", StringComparison.OrdinalIgnoreCase) ? parts[0] : "",
-            parts.Length > 1 && parts[1].Length > 0 && !parts[1].Contains('=') ? parts[1] : "Драйвер ККТ",
+            parts.Length > 1 && parts[1].Length > 0 && !parts[1].Contains('=')
+                && !HasFlag([parts[1]], "force") && !HasFlag([parts[1]], "reboot") ? parts[1] : "Драйвер ККТ",
             HasFlag(parts, "force"),
             ReadIntFlag(parts, "warn", 2),
             HasFlag(parts, "reboot"),

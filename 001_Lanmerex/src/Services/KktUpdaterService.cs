@@ -352,6 +352,10 @@ public sealed class KktUpdaterService
             if (toRestore.Count > 0) Say("Возвращаю службы…", UpdateLevel.Info);
             foreach ((string name, ServiceStartMode mode) in toRestore) RestoreService(name, mode);
         }
+        // A cancelled or failed run leaves the rest of the plan unprocessed: each such package is
+        // a failure, so the run is not reported as installed and no reboot follows.
+        foreach ((UpdatePackage p, _) in plan)
+            if (results.All(r => r.Name != p.Name)) results.Add(new UpdateResult(p.Name, "не установлен (обновление прервано)", false));
 
         Say("═══ Итог ═══", UpdateLevel.Head);
         foreach (UpdateResult r in results) Say($"  {r.Name} — {r.Status}", r.Ok ? UpdateLevel.Good : UpdateLevel.Error);
@@ -551,6 +555,9 @@ public sealed class KktUpdaterService
                 : (false, "в списке установленных программ не появился");
         }
 
+        // An entry that was there before the run proves nothing when the installer failed.
+        if (!codeOk) return (false, "установщик завершился с ошибкой");
+
         // VersionFile is only logged. It plays no part in the verdict.
         string? fileVer = ReadFileVersion(p.VersionFile);
         if (fileVer != null) Say($"  {Path.GetFileName(p.VersionFile)}: версия {fileVer}", UpdateLevel.Info);
@@ -573,8 +580,10 @@ public sealed class KktUpdaterService
     private bool TryStopService(string name, out ServiceStartMode original)
     {
         // This default is seen only when the method returns false, and the caller ignores it in
-        // that case.
+        // that case. Once the service is disabled it is returned for restore even if the stop
+        // fails, or it would stay disabled.
         original = ServiceStartMode.Automatic;
+        bool disabled = false;
         try
         {
             using ServiceController? sc = ServiceController.GetServices().FirstOrDefault(x => string.Equals(x.ServiceName, name, StringComparison.OrdinalIgnoreCase));
@@ -584,6 +593,7 @@ public sealed class KktUpdaterService
             // The original start mode is read before it is changed to disabled. The service is
             // disabled first, then stopped.
             RunHidden("sc.exe", $"config \"{name}\" start= disabled");
+            disabled = true;
             if (sc.Status != ServiceControllerStatus.Stopped)
             {
                 sc.Stop();
@@ -596,7 +606,7 @@ public sealed class KktUpdaterService
         catch (Exception ex)
         {
             Say($"  не удалось остановить {name}: {ex.Message}", UpdateLevel.Warn);
-            return false;
+            return disabled;
         }
     }
 

@@ -199,7 +199,8 @@ public sealed class LogService : IDisposable
                 }
             }
         }
-        catch (OperationCanceledException) { /* конец работы */ }
+        // Dispose may free the queue while a slow write is still running here.
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { /* конец работы */ }
     }
 
     /// <summary>Дописать очередь при закрытии процесса.</summary>
