@@ -1,5 +1,3 @@
-using Lanmerex.Kkt.Contracts;
-
 namespace Lanmerex.Kkt.Contracts
 {
     public static class KktAgent
