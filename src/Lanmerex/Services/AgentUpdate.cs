@@ -188,8 +188,8 @@ public static class AgentUpdate
         Package package, AppInstallerService installer, string url, IProgress<(long, long)> progress,
         string sha256 = "")
     {
-        var staged = await installer.DownloadAsync(url, package.FileName, progress);
-        var info = FileVersionInfo.GetVersionInfo(staged);
+        var downloaded = await installer.DownloadAsync(url, package.FileName, progress);
+        var info = FileVersionInfo.GetVersionInfo(downloaded);
         var product = info.ProductName?.Trim() ?? "";
         // The product name is checked before staging, so a file from another product never reaches
         // the updates folder.
@@ -200,15 +200,15 @@ public static class AgentUpdate
                     : $"Нужен {Path.GetFileNameWithoutExtension(package.FileName)}_<версия>.exe из хранилища"));
 
         var version = info.ProductVersion?.Trim() ?? "";
-        var target = Stage(package, staged);
+        var target = Stage(package, downloaded);
         // The hash is checked on the staged copy; on failure both the staged copy and, if it is a
         // different file, the download are removed.
         var failure = InstallerHash.Verify(target, sha256);
         if (failure != null)
         {
             try { File.Delete(target); } catch { } // Не оставляем в защищённой папке обрезок, который никто не проверял
-            if (!string.Equals(target, staged, StringComparison.OrdinalIgnoreCase))
-                try { File.Delete(staged); } catch { }
+            if (!string.Equals(target, downloaded, StringComparison.OrdinalIgnoreCase))
+                try { File.Delete(downloaded); } catch { }
             throw new InvalidOperationException(failure);
         }
         return (target, version);
