@@ -443,9 +443,9 @@ public sealed class AppRefreshService
             // day is clamped afterwards. For example, with a monthly plan and anchor 31,
             // 31.01.2024 gives 29.02.2024, and 29.02.2024 gives 31.03.2024 again.
             var month = new DateTime(from.Year, from.Month, 1).AddMonths(step);
-            var longer = DateTime.DaysInMonth(month.Year, month.Month);
+            var daysInMonth = DateTime.DaysInMonth(month.Year, month.Month);
             // The time of day is kept to the second. Sub-second parts are dropped.
-            return new DateTime(month.Year, month.Month, Math.Min(day, longer), from.Hour, from.Minute, from.Second);
+            return new DateTime(month.Year, month.Month, Math.Min(day, daysInMonth), from.Hour, from.Minute, from.Second);
         }
     }
 
