@@ -455,7 +455,7 @@ public sealed class AppInstallerService
 
     private static List<Entry> ReadEntries()
     {
-        var list = new List<Entry>();
+        var entries = new List<Entry>();
         foreach (var (hive, view) in new[]
                  {
                      (RegistryHive.LocalMachine, RegistryView.Registry64),
@@ -475,13 +475,13 @@ public sealed class AppInstallerService
                     using var sub = uninstall.OpenSubKey(key);
                     if (sub?.GetValue("DisplayName") is not string name || name.Trim().Length == 0) continue;
                     string Text(string value) => (sub.GetValue(value) as string ?? "").Trim();
-                    list.Add(new Entry(hive, view, key, name.Trim(), Text("UninstallString"), Text("QuietUninstallString"),
+                    entries.Add(new Entry(hive, view, key, name.Trim(), Text("UninstallString"), Text("QuietUninstallString"),
                         Text("InstallLocation"), Text("DisplayIcon")));
                 }
             }
             catch { /* вида нет или реестр недоступен — этот вид пропускаем */ }
         }
-        return list;
+        return entries;
     }
 
     private static bool Exists(Entry entry)
