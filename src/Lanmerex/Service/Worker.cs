@@ -992,8 +992,8 @@ public sealed class Worker : BackgroundService
 
     private string? HandleInstall(string cmd, SheetRow rowNum)
     {
-        var url = cmd.StartsWith("installurl:", StringComparison.OrdinalIgnoreCase);
-        var prefix = url ? "installurl" : "install";
+        var byUrl = cmd.StartsWith("installurl:", StringComparison.OrdinalIgnoreCase);
+        var prefix = byUrl ? "installurl" : "install";
         var (requests, error) = AppInstallerService.ParseInstallCommand(prefix, cmd.Substring((prefix + ":").Length));
         if (error is not null)
         {
