@@ -831,9 +831,9 @@ public sealed class Worker : BackgroundService
             return "План не принят: " + error;
         }
 
-        var (ok, answer2) = AppRefreshService.Save(plan!);
-        LogInfo("Назначено обновление: " + answer2);
-        return ok ? $"Назначено: {answer2}" : "Ошибка: " + answer2;
+        var (ok, saveAnswer) = AppRefreshService.Save(plan!);
+        LogInfo("Назначено обновление: " + saveAnswer);
+        return ok ? $"Назначено: {saveAnswer}" : "Ошибка: " + saveAnswer;
     }
 
     /// <summary>Занять строку меткой и убедиться, что агент команду не забрал первым.</summary>
@@ -1636,9 +1636,9 @@ public sealed class Worker : BackgroundService
         // to the service.
         LogWarn("Не удалось запустить DORVILOR ID с правами: " + error);
         // Последний вариант — агент без admin, дальше служба выполнит команду с правами сама.
-        if (!SessionLauncher.LaunchInSession((uint)sessionId, path, "--minimized", out var error2, false, false))
+        if (!SessionLauncher.LaunchInSession((uint)sessionId, path, "--minimized", out var fallbackError, false, false))
         {
-            LogWarn("Не удалось запустить DORVILOR ID: " + error2);
+            LogWarn("Не удалось запустить DORVILOR ID: " + fallbackError);
         }
     }
 
