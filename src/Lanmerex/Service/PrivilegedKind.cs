@@ -1,10 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace Lanmerex.Service;
 
 /// <summary>
