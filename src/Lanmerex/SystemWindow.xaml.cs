@@ -509,7 +509,7 @@ public partial class SystemWindow : Window
             CleanCache = clean,
             Install = install,
             WarnMinutes = (RefreshWarnBox.SelectedItem as WarnOption)?.Minutes ?? 2,
-            Repeat = (RefreshRepeatBox.SelectedItem as RepeatOption)?.Value ?? "once",
+            Repeat = (RefreshRepeatBox.SelectedItem as RepeatOption)?.Value ?? AppRefreshService.Repeats.Once,
             CreatedBy = "окно агента",
         };
     }
