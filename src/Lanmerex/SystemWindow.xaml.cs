@@ -784,7 +784,7 @@ public partial class SystemWindow : Window
 
     private async void Tweak_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not CheckBox { Tag: string id })
+        if (sender is not CheckBox { Tag: string id } box)
         {
             return;
         }
@@ -796,7 +796,7 @@ public partial class SystemWindow : Window
         }
 
         // IsChecked already holds the state the click asked for.
-        var enable = ((CheckBox)sender).IsChecked == true;
+        var enable = box.IsChecked == true;
         var title = TweakService.Find(id)?.Title ?? id;
 
         // Only switching the "updates" tweak off needs a confirmation. A refusal puts the checkbox
