@@ -24,14 +24,14 @@ namespace Lanmerex
             IncidentsList.ItemsSource = active;
             AllGoodPanel.Visibility = active.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-            var checked_ = _status.LastSuccessLocal is { } t ? $"Проверено {t:HH:mm:ss}" : "Ещё не удалось проверить";
+            var checkedText = _status.LastSuccessLocal is { } t ? $"Проверено {t:HH:mm:ss}" : "Ещё не удалось проверить";
             // A connection error outranks the incident count in the summary, even when an earlier
             // check succeeded.
             SummaryText.Text = _status.LastError != null
-                ? $"{checked_}. Последняя ошибка связи: {_status.LastError}"
+                ? $"{checkedText}. Последняя ошибка связи: {_status.LastError}"
                 : active.Count == 0
-                    ? $"{checked_}. Источник: status.dodois.io"
-                    : $"{checked_}. Незакрытых сбоев: {active.Count}. Источник: status.dodois.io";
+                    ? $"{checkedText}. Источник: status.dodois.io"
+                    : $"{checkedText}. Незакрытых сбоев: {active.Count}. Источник: status.dodois.io";
         }
 
         private async void Refresh_Click(object sender, RoutedEventArgs e)
