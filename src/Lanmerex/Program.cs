@@ -143,7 +143,7 @@ namespace Lanmerex
         private static void RunService(string[] args)
         {
             var builder = Host.CreateApplicationBuilder(args);
-            builder.Services.AddWindowsService(o => o.ServiceName = "LanmerexWatchdog");
+            builder.Services.AddWindowsService(o => o.ServiceName = WatchdogControl.DefaultName);
             // исключение в фоновой службе останавливает хост
             builder.Services.Configure<HostOptions>(o =>
                 o.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.StopHost);
