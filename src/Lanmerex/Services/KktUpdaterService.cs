@@ -423,8 +423,8 @@ public sealed class KktUpdaterService
             string? reason = p.Key == "kkt" ? DescribeDriverExitCode(code) : null;
             // For the driver, codes 740 and 741 end the install at once. Any other failing code,
             // including -1 (start failed) and -2 (timeout), falls through to the wizard.
-            bool aGate = code is 740 or 741;
-            if (aGate && p.Key == "kkt")
+            bool refused = code is 740 or 741;
+            if (refused && p.Key == "kkt")
             {
                 Say($"  тихая установка отклонена (код {code}): {reason}.", UpdateLevel.Error);
                 return (false, reason ?? $"код {code}");
