@@ -186,7 +186,7 @@ public sealed class KktUpdaterService
 
     private static List<(string Name, string? Version)> ReadUninstallEntries()
     {
-        List<(string, string?)> list = [];
+        List<(string, string?)> entries = [];
         // The 64-bit view is read first, so its entries win the first-match search in
         // ReadInstalledVersion.
         foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
@@ -199,14 +199,14 @@ public sealed class KktUpdaterService
                 foreach (string subName in uninstall.GetSubKeyNames())
                 {
                     using RegistryKey? sub = uninstall.OpenSubKey(subName);
-                    string? dn = sub?.GetValue("DisplayName") as string;
-                    if (dn == null || string.IsNullOrEmpty(dn)) continue;
-                    list.Add((dn, sub!.GetValue("DisplayVersion") as string));
+                    string? displayName = sub?.GetValue("DisplayName") as string;
+                    if (displayName == null || string.IsNullOrEmpty(displayName)) continue;
+                    entries.Add((displayName, sub!.GetValue("DisplayVersion") as string));
                 }
             }
             catch { }
         }
-        return list;
+        return entries;
     }
 
     public async Task<IReadOnlyList<UpdateResult>> RunAsync(
@@ -306,8 +306,8 @@ public sealed class KktUpdaterService
             Say("Отключаю службы-сторожа…", UpdateLevel.Info);
             // Watchdogs are stopped once for the whole run, before any app is closed. Per-package
             // services are added to the same toRestore list.
-            foreach (string wd in GlobalWatchdogs)
-                if (TryStopService(wd, out ServiceStartMode origMode)) toRestore.Add((wd, origMode));
+            foreach (string watchdog in GlobalWatchdogs)
+                if (TryStopService(watchdog, out ServiceStartMode origMode)) toRestore.Add((watchdog, origMode));
 
             foreach ((UpdatePackage p, string? target) in plan)
             {
@@ -634,12 +634,12 @@ public sealed class KktUpdaterService
 
     private async Task CloseProcessesAsync(UpdatePackage p, CancellationToken ct)
     {
-        List<System.Diagnostics.Process> list = FindProcesses(p);
+        List<System.Diagnostics.Process> matching = FindProcesses(p);
         // Closing runs even when no process name matches, if some process has LockedFile loaded.
-        if (list.Count == 0 && FindHolders(p.LockedFile).Count == 0) { Say("  закрывать нечего.", UpdateLevel.Info); return; }
+        if (matching.Count == 0 && FindHolders(p.LockedFile).Count == 0) { Say("  закрывать нечего.", UpdateLevel.Info); return; }
         Say("  закрываю процессы…", UpdateLevel.Info);
 
-        foreach (System.Diagnostics.Process proc in list)
+        foreach (System.Diagnostics.Process proc in matching)
         {
             try { proc.CloseMainWindow(); }
             catch { }
