@@ -200,7 +200,7 @@ public sealed class KktUpdaterService
                 {
                     using RegistryKey? sub = uninstall.OpenSubKey(subName);
                     string? displayName = sub?.GetValue("DisplayName") as string;
-                    if (displayName == null || string.IsNullOrEmpty(displayName)) continue;
+                    if (string.IsNullOrEmpty(displayName)) continue;
                     entries.Add((displayName, sub!.GetValue("DisplayVersion") as string));
                 }
             }
