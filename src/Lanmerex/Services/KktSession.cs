@@ -120,9 +120,9 @@ public static class KktSession
 
         if (changed && writeLog)
         {
-            var reader = KktRemoteService.IsConnected || KktRemoteService.IsBusy ? "ККМ (MARS)" : "Окно ККТ";
+            var initiator = KktRemoteService.IsConnected || KktRemoteService.IsBusy ? "ККМ (MARS)" : "Окно ККТ";
 
-            _log.Info(value ? $"{reader}: связь с кассой установлена" : $"{reader}: связь с кассой закрыта");
+            _log.Info(value ? $"{initiator}: связь с кассой установлена" : $"{initiator}: связь с кассой закрыта");
         }
 
         if (!value)
