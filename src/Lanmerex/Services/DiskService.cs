@@ -97,10 +97,10 @@ public sealed class DiskService
                 string? mediaType = storage.MediaType;
                 if (string.IsNullOrWhiteSpace(mediaType))
                 {
-                    string pnp = drive["MediaType"]?.ToString() ?? "";
+                    string driveMediaType = drive["MediaType"]?.ToString() ?? "";
                     // Fallback to the Win32_DiskDrive text: any value containing "Fixed" is shown
                     // as a hard disk, and anything else is shown as is, possibly empty.
-                    mediaType = pnp.Contains("Fixed", StringComparison.OrdinalIgnoreCase) ? "Жёсткий диск" : pnp;
+                    mediaType = driveMediaType.Contains("Fixed", StringComparison.OrdinalIgnoreCase) ? "Жёсткий диск" : driveMediaType;
                 }
 
                 string health = storage.Health ?? "Состояние неизвестно";
