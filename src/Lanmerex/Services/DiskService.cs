@@ -212,12 +212,12 @@ public sealed class DiskService
                 using var item = (ManagementObject)raw;
                 string name = item["InstanceName"]?.ToString() ?? "";
                 // Имя — PNPDeviceID диска и номер экземпляра после последнего подчёркивания
-                int u = name.LastIndexOf('_');
+                int underscore = name.LastIndexOf('_');
                 // The tail is the instance number (usually 0 on every disk), not the disk index,
                 // so the part before it is the key. Names without an underscore or without a
                 // numeric tail are skipped.
-                if (u < 0 || !int.TryParse(name[(u + 1)..], out _)) continue;
-                string device = name[..u];
+                if (underscore < 0 || !int.TryParse(name[(underscore + 1)..], out _)) continue;
+                string device = name[..underscore];
                 // Only a boxed true counts as a predicted failure. Null or any other value is
                 // recorded as no prediction.
                 result[device] = item["PredictFailure"] is true;
