@@ -597,7 +597,7 @@ public sealed class CleanupService
     public static async Task WarnViaMessageAsync(string names, CancellationToken ct = default)
     {
         NotifyAllSessions(CloseWarningText(names), WarnSeconds);
-        await Task.Delay(TimeSpan.FromSeconds(60), ct);
+        await Task.Delay(TimeSpan.FromSeconds(WarnSeconds), ct);
     }
 
     private static List<Process> FindProcesses(IEnumerable<string> names)
