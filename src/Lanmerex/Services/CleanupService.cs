@@ -176,14 +176,14 @@ public sealed class CleanupService
         char last = char.ToLowerInvariant(t[^1]);
         if (last is 'd' or 'h' or 'm' or 'д' or 'ч' or 'м')
         {
-            string num = t[..^1].Trim();
-            if (int.TryParse(num, out int n) && n > 0)
+            string amountText = t[..^1].Trim();
+            if (int.TryParse(amountText, out int amount) && amount > 0)
             {
                 TimeSpan span = last switch
                 {
-                    'd' or 'д' => TimeSpan.FromDays(n),
-                    'h' or 'ч' => TimeSpan.FromHours(n),
-                    _ => TimeSpan.FromMinutes(n)
+                    'd' or 'д' => TimeSpan.FromDays(amount),
+                    'h' or 'ч' => TimeSpan.FromHours(amount),
+                    _ => TimeSpan.FromMinutes(amount)
                 };
                 // The limit is relative to the moment of parsing. Example: "30d" parsed at 12:00
                 // UTC gives 12:00 UTC thirty days earlier.
