@@ -591,7 +591,7 @@ public sealed class CleanupService
 
     /// <summary>Текст предупреждения о закрытии программ.</summary>
     public static string CloseWarningText(string names)
-        => $"Через {WarnSeconds} c будут закрыты: {names}. Идёт очистка места по команде " + "IT-поддержки. Пожалуйста, сохраните работу.";
+        => $"Через {WarnSeconds} c будут закрыты: {names}. Идёт очистка места по команде IT-поддержки. Пожалуйста, сохраните работу.";
 
     /// <summary>Предупредить все сессии и подождать <see cref="WarnSeconds"/> секунд, чтобы пользователь успел сохранить работу.</summary>
     public static async Task WarnViaMessageAsync(string names, CancellationToken ct = default)
