@@ -6,13 +6,13 @@ using System.Text.RegularExpressions;
 
 namespace Lanmerex.Services;
 
-/// <summary>Gemeinsame Helfer zum Abgleichen geplanter Tasks: Namensmuster auswerten, den Befehl
-/// aus der Task-XML lesen und prüfen, ob ein Task eine andere Kopie der Agent-Exe startet.</summary>
+/// <summary>Общие помощники сверки задач планировщика: разбор шаблона имени, команда из XML задачи
+/// и проверка, не запускает ли задача другую копию exe агента.</summary>
 internal static class ScheduleTaskXml
 {
-    /// <summary>Namensmuster `[prefix](reboot|shutdown|poweron|clean)_(daily|Tage)_HHMM`.
-    /// Tage als aneinandergereihte Dreier-Kürzel („mon" … „sun"), zurückgegeben kommagetrennt;
-    /// Uhrzeit als „HH:MM".</summary>
+    /// <summary>Шаблон имени `[prefix](reboot|shutdown|poweron|clean)_(daily|дни)_HHMM`.
+    /// Дни — трёхбуквенные коды подряд («mon» … «sun»), возвращаются через запятую;
+    /// время — «HH:MM».</summary>
     public static bool TryParseName(string shortName, string prefix, out string action, out string days, out string time)
     {
         action = days = time = "";
@@ -38,8 +38,8 @@ internal static class ScheduleTaskXml
         return true;
     }
 
-    /// <summary>Inhalt des ersten `Command`-Elements der XML, HTML-Entities dekodiert, ohne
-    /// umgebende Anführungszeichen; `null` wenn nicht vorhanden oder leer.</summary>
+    /// <summary>Текст первого элемента `Command` в XML с раскрытыми HTML-сущностями, без
+    /// обрамляющих кавычек; `null`, если его нет или он пуст.</summary>
     public static string? CommandOf(string xml)
     {
         // The lazy match with Singleline takes only the first Command element, even across line
@@ -52,8 +52,8 @@ internal static class ScheduleTaskXml
         return cmd.Length == 0 ? null : cmd;
     }
 
-    /// <summary>True wenn der Befehl des Tasks zwar denselben Dateinamen wie die eigene Exe trägt,
-    /// aber nicht auf unseren Pfad zeigt.</summary>
+    /// <summary>True, если команда задачи называет файл так же, как наш exe,
+    /// но указывает не на наш путь.</summary>
     public static bool PointsToOtherAgent(string xml, string ownExePath)
     {
         var cmd = CommandOf(xml);
