@@ -63,7 +63,7 @@ public sealed partial class KeyboardService
 
     /// <summary>osk.exe: <c>PostMessage(hwnd, WM_SYSCOMMAND, SC_CLOSE (0xF060), 0)</c>
     /// (MSDN: SC_CLOSE = 0xF060).</summary>
-    private static readonly nint ScClose = (nint)0xF060;
+    private static readonly nint ScClose = 0xF060;
 
     /// <summary>Сериализует show/hide: иначе быстрый тумблер успевает сработать дважды,
     /// пока у процесса TabTip и osk.exe ещё не появилось окно.</summary>
