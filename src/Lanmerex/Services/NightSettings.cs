@@ -123,7 +123,7 @@ public sealed class NightSettings
             switch (key)
             {
                 case "enabled":
-                    if (!TryParse(value, out var enabled)) return "enabled=" + value + ": нужно 1 или 0";
+                    if (!TryParseFlag(value, out var enabled)) return "enabled=" + value + ": нужно 1 или 0";
                     copy.Enabled = enabled;
                     break;
                 case "time":
@@ -132,7 +132,7 @@ public sealed class NightSettings
                     copy.Time = time.ToString(@"hh\:mm", CultureInfo.InvariantCulture);
                     break;
                 case "shutdown":
-                    if (!TryParse(value, out var shutdown)) return "shutdown=" + value + ": нужно 1 или 0";
+                    if (!TryParseFlag(value, out var shutdown)) return "shutdown=" + value + ": нужно 1 или 0";
                     copy.Shutdown = shutdown;
                     break;
                 case "shutdownat":
@@ -145,7 +145,7 @@ public sealed class NightSettings
                     copy.BudgetMinutes = budget;
                     break;
                 case "update":
-                    if (!TryParse(value, out var update)) return "update=" + value + ": нужно 1 или 0";
+                    if (!TryParseFlag(value, out var update)) return "update=" + value + ": нужно 1 или 0";
                     copy.AutoUpdate = update;
                     break;
                 default:
@@ -172,13 +172,13 @@ public sealed class NightSettings
     }
 
     /// <summary>Разбирает флаг: 1/true/on/yes или 0/false/off/no.</summary>
-    internal static bool TryParse(string v, out bool b)
+    internal static bool TryParseFlag(string text, out bool value)
     {
-        switch (v.ToLowerInvariant())
+        switch (text.ToLowerInvariant())
         {
-            case "1" or "true" or "on" or "yes": b = true; return true;
-            case "0" or "false" or "off" or "no": b = false; return true;
-            default: b = false; return false;
+            case "1" or "true" or "on" or "yes": value = true; return true;
+            case "0" or "false" or "off" or "no": value = false; return true;
+            default: value = false; return false;
         }
     }
 
