@@ -71,23 +71,23 @@ public sealed class NightSettings
     {
         // Example: start 05:00 gives end 06:00, one hour, which is raised to 07:00. Start 12:00
         // gives next-day 06:00, 18 hours, which is cut to 00:00.
-        var e = start.Date + WindowEndTime; // фиксированное время дня
+        var end = start.Date + WindowEndTime; // фиксированное время дня
         // The end is moved to the next day when equal to the start. For a 06:00 start that means
         // 24 hours, which is clamped to 18:00.
-        if (e <= start) e = e.AddDays(1);
+        if (end <= start) end = end.AddDays(1);
         // Длину окна держим в пределах 2..12 часов.
-        if (e - start < TimeSpan.FromHours(2)) e = start.AddHours(2);
-        if (e - start > TimeSpan.FromHours(12)) e = start.AddHours(12);
-        return e;
+        if (end - start < TimeSpan.FromHours(2)) end = start.AddHours(2);
+        if (end - start > TimeSpan.FromHours(12)) end = start.AddHours(12);
+        return end;
     }
 
     public DateTime ShutdownMoment(DateTime start)
     {
-        var s = start.Date + ShutdownTime;
+        var moment = start.Date + ShutdownTime;
         // Equal to the start stays the same day. Example: start 23:00, shutdown 01:00 gives 01:00
         // next day. The result is not limited to the window end.
-        if (s < start) s = s.AddDays(1); // время выключения раньше начала окна — это уже следующий день
-        return s;
+        if (moment < start) moment = moment.AddDays(1); // время выключения раньше начала окна — это уже следующий день
+        return moment;
     }
 
     /// <summary>Разбирает время вида <c>Ч:ММ</c> или <c>ЧЧ:ММ</c> в пределах суток.</summary>
