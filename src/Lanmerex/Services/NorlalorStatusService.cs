@@ -86,16 +86,16 @@ public sealed class NorlalorIncident
             // MinValue means startedAt was missing or could not be parsed in GetDate, so no age is
             // shown instead of a huge one.
             if (StartedAtUtc == DateTime.MinValue) return "";
-            var d = DateTime.UtcNow - StartedAtUtc;
+            var age = DateTime.UtcNow - StartedAtUtc;
             // If the start time is ahead of the local clock, the span is negative and is shown as
             // just now.
-            if (d < TimeSpan.Zero) return "только что";
-            if (d.TotalMinutes < 1) return "меньше минуты назад";
-            if (d.TotalHours < 1) return $"{(int)d.TotalMinutes} мин назад";
-            // For example, 90 minutes gives "1 ч 30 мин назад", because d.Minutes is what is left
+            if (age < TimeSpan.Zero) return "только что";
+            if (age.TotalMinutes < 1) return "меньше минуты назад";
+            if (age.TotalHours < 1) return $"{(int)age.TotalMinutes} мин назад";
+            // For example, 90 minutes gives "1 ч 30 мин назад", because age.Minutes is what is left
             // after the whole hours.
-            if (d.TotalDays < 1) return $"{(int)d.TotalHours} ч {d.Minutes} мин назад";
-            return $"{(int)d.TotalDays} дн назад";
+            if (age.TotalDays < 1) return $"{(int)age.TotalHours} ч {age.Minutes} мин назад";
+            return $"{(int)age.TotalDays} дн назад";
         }
     }
 }
