@@ -311,20 +311,20 @@ public static class NightCashPrograms
     internal static string? TryGetImagePath(int pid)
     {
         // Достаточно права на чтение сведений об образе, без чтения памяти процесса.
-        var h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (h == IntPtr.Zero) return null;
+        var handle = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+        if (handle == IntPtr.Zero) return null;
         try
         {
             // On success, size is updated to the number of characters written. A path longer than
             // 1024 characters makes the call fail, and null is returned.
             var sb = new StringBuilder(1024);
             int size = sb.Capacity;
-            return QueryFullProcessImageName(h, 0, sb, ref size) ? sb.ToString(0, size) : null;
+            return QueryFullProcessImageName(handle, 0, sb, ref size) ? sb.ToString(0, size) : null;
         }
         finally
         {
             // The handle is released even if the query throws.
-            CloseHandle(h);
+            CloseHandle(handle);
         }
     }
 }
