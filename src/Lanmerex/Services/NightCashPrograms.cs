@@ -199,8 +199,8 @@ public static class NightCashPrograms
     {
         var found = new List<Found>();
         var self = Environment.ProcessId;
-       // -1 means the session is unknown; then only the session-0 check filters processes.
-       int mySession;
+        // -1 means the session is unknown; then only the session-0 check filters processes.
+        int mySession;
         try { mySession = Process.GetCurrentProcess().SessionId; }
         catch { mySession = -1; }
 
