@@ -321,9 +321,9 @@ public sealed class LiteTakeover : IDisposable
         var night = NightState.Load();
         // The last night must be ok, connected and finished less than 3 days ago; otherwise
         // removal waits for a later tick.
-        bool nightOk = DateTime.TryParseExact(night.LastFinished, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var finished)
-                       && DateTime.Now - finished < TimeSpan.FromDays(3);
-        if (!(night.LastOk && night.LastConnected && nightOk))
+        bool finishedRecently = DateTime.TryParseExact(night.LastFinished, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var finished)
+                                && DateTime.Now - finished < TimeSpan.FromDays(3);
+        if (!(night.LastOk && night.LastConnected && finishedRecently))
         {
             Save(s => s.Note = "удаление Lite ждёт: ночь на DORVILOR ID ещё не прошла без ошибок");
             return "LITE:state=disabled|note=удаление ждёт удачной ночи на DORVILOR ID";
