@@ -13,7 +13,7 @@ public static class ConsoleEncoding
     private static extern uint GetOEMCP();
 
     /// <summary>Кодировка вывода консольных утилит; вне Windows — UTF-8.</summary>
-    public static Encoding Ansi { get; } = Resolve();
+    public static Encoding Oem { get; } = Resolve();
 
     private static Encoding Resolve()
     {

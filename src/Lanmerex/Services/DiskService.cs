@@ -273,8 +273,8 @@ public sealed class DiskService
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardOutputEncoding = ConsoleEncoding.Ansi,
-                StandardErrorEncoding = ConsoleEncoding.Ansi
+                StandardOutputEncoding = ConsoleEncoding.Oem,
+                StandardErrorEncoding = ConsoleEncoding.Oem
             };
             // ArgumentList passes each argument separately, so no manual quoting is needed.
             startInfo.ArgumentList.Add(letter);
