@@ -11,11 +11,11 @@ public sealed class AgentIdSheet : IDisposable
     private readonly LogService _log = LogService.Instance;
     private readonly SemaphoreSlim _upsertLock = new(1, 1);
     /// <summary>
-    /// _cachedRowId is the ID that was last upserted, and _baseRowId is its Baserow row. Only
+    /// _cachedId is the ID that was last upserted, and _rowId is its Baserow row. Only
     /// UpsertByIdAsync sets both, and TouchHeartbeatAsync trusts them only when the ID matches.
     /// </summary>
-    private string? _cachedRowId;
-    private long? _baseRowId;
+    private string? _cachedId;
+    private long? _rowId;
 
     private const string SheetName = "ID";
 
@@ -106,13 +106,13 @@ public sealed class AgentIdSheet : IDisposable
                 fields["№"] = ((await conn.CountAsync(SheetName)) + 1).ToString();
                 fields[SheetName] = id;                                       // первая ячейка — ключ
                 var rowId = await conn.CreateRowAsync(SheetName, fields);    // уже с полными данными
-                _baseRowId = rowId;
-                _cachedRowId = id;
+                _rowId = rowId;
+                _cachedId = id;
                 _log.Info($"ID {id}: добавлена строка на сервере MARS");
                 return true;
             }
-            _baseRowId = existing.Id;
-            _cachedRowId = id;
+            _rowId = existing.Id;
+            _cachedId = id;
 
             // Записываем только ячейки, реально отличающиеся от текущего состояния: повторный
             // запуск с теми же данными не касается строки вовсе.
@@ -142,7 +142,7 @@ public sealed class AgentIdSheet : IDisposable
         if (!Owns()) return false;
         // The short path is taken only when the cached row belongs to this ID. Any other ID, or no
         // cache yet, goes to the full upsert.
-        if (_cachedRowId == id && _baseRowId is long row)
+        if (_cachedId == id && _rowId is long row)
         {
             try
             {
@@ -155,7 +155,7 @@ public sealed class AgentIdSheet : IDisposable
                 // A 400 or 404 means the row is gone. Dropping the row ID lets execution fall
                 // through to the full upsert below, which looks the row up or creates it.
                 _log.Warn($"Строка агента на сервере MARS не найдена ({ex.StatusCode}) — записываю заново");
-                _baseRowId = null;
+                _rowId = null;
             }
             catch (Exception ex)
             {
