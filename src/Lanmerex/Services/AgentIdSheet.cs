@@ -105,8 +105,7 @@ public sealed class AgentIdSheet : IDisposable
                 // "13".
                 fields["№"] = ((await conn.CountAsync(SheetName)) + 1).ToString();
                 fields[SheetName] = id;                                       // первая ячейка — ключ
-                var rowId = await conn.CreateRowAsync(SheetName, fields);    // уже с полными данными
-                _rowId = rowId;
+                _rowId = await conn.CreateRowAsync(SheetName, fields);       // уже с полными данными
                 _cachedId = id;
                 _log.Info($"ID {id}: добавлена строка на сервере MARS");
                 return true;
