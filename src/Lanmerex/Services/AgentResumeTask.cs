@@ -143,21 +143,20 @@ public static class AgentResumeTask
 
     private static string WriteXmlAndBuildCommand(string xml, out string xmlPath)
     {
-        string error = null;
+        string command = null;
         // The file name is fixed, so each preparation overwrites the same file. The temp folder is
         // the fallback when no secure folder is available.
-        xmlPath = Path.Combine(AppPaths.TryGetSecureDirectory("tasks", out error) ?? Path.GetTempPath(),
-            $"Lanmerex_AutoResume.xml");
+        xmlPath = Path.Combine(AppPaths.TryGetSecureDirectory("tasks", out _) ?? Path.GetTempPath(),
+            "Lanmerex_AutoResume.xml");
         try
         {
             // XML-декларация UTF-16 — файл пишется в UTF-16 с BOM.
             File.WriteAllText(xmlPath, xml, new System.Text.UnicodeEncoding());
-            // Here "error" carries the command line on success and null on failure. That value is
-            // the return value.
-            error = $"schtasks /Create /TN \"{TaskName}\" /XML \"{xmlPath}\" /F";
+            // The command line is returned on success and null on failure.
+            command = $"schtasks /Create /TN \"{TaskName}\" /XML \"{xmlPath}\" /F";
         }
-        catch (Exception ex) { _log.Warn("Не удалось подготовить задачу возврата агента: " + ex.Message); error = null; }
-        return error;
+        catch (Exception ex) { _log.Warn("Не удалось подготовить задачу возврата агента: " + ex.Message); command = null; }
+        return command;
     }
 
     internal static string BuildXml(DateTime at, bool asSystem, string command, string arguments,
