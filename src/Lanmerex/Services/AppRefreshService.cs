@@ -68,7 +68,7 @@ public sealed class AppRefreshService
     {
         try
         {
-            AppPaths.EnsureDataDirectory(interactive: false);
+            AppPaths.EnsureDataDirectory(grantUsersWrite: false);
             File.WriteAllText(PlanPath, JsonSerializer.Serialize(plan, JsonOptions));
             return (true, plan.Describe());
         }

@@ -237,7 +237,7 @@ public static class ExplorerLauncher
             // Без маркера подмену не делаем: иначе вернуть будет нечем.
             try
             {
-                AppPaths.EnsureDataDirectory(secureAcl: false);
+                AppPaths.EnsureDataDirectory(grantUsersWrite: false);
                 // The marker is written before the registry, so a crash between the two leaves a
                 // marker but never an unrecorded override.
                 File.WriteAllText(ShellMarkerPath, previous ?? NoShellMarker);

@@ -59,7 +59,7 @@ public static class ModuleRemoval
         if (module.Key == "kkt")
         {
             // A failure here is swallowed so it never blocks the uninstall.
-            try { AppPaths.EnsureDataDirectory(writeMarker: false); System.IO.File.WriteAllText(KktRemovedFlag, DateTime.Now.ToString("s")); }
+            try { AppPaths.EnsureDataDirectory(grantUsersWrite: false); System.IO.File.WriteAllText(KktRemovedFlag, DateTime.Now.ToString("s")); }
             catch { }
         }
         return (uninstaller, null);
@@ -78,7 +78,7 @@ public static class ModuleRemoval
     {
         try
         {
-            AppPaths.EnsureDataDirectory(writeMarker: false);
+            AppPaths.EnsureDataDirectory(grantUsersWrite: false);
             System.IO.File.WriteAllText(MarkerPath, JsonSerializer.Serialize(p));
         }
         catch (Exception ex) { _log.Warn("Метка удаления модуля не записалась: " + ex.Message); }
