@@ -143,9 +143,9 @@ public static class AgentStopFlag
                 {
                     // Numbers are accepted only when they fit Int32 exactly, so 1.5 is ignored.
                     // Quoted integers such as "45" are also accepted.
-                    if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int number)) minutes = number;
+                    if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int fromNumber)) minutes = fromNumber;
                     else if (value.ValueKind == JsonValueKind.String &&
-                             int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int number2)) minutes = number2;
+                             int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int fromText)) minutes = fromText;
                 }
             }
         }
