@@ -48,12 +48,12 @@ public static class WatchdogControl
                     string path = key?.GetValue("ImagePath") as string ?? "";
                     // Contains rather than equality, because ImagePath may be quoted or carry
                     // arguments.
-                    bool own = self.Length > 0 && path.Contains(self, StringComparison.OrdinalIgnoreCase);
+                    bool byPath = self.Length > 0 && path.Contains(self, StringComparison.OrdinalIgnoreCase);
                     // Matches on file name alone, so a same-named exe in another folder also
                     // counts.
                     bool byExe = exe.Length > 0 && path.Contains(exe, StringComparison.OrdinalIgnoreCase);
 
-                    if (byName || own || byExe)
+                    if (byName || byPath || byExe)
                         found.Add(name);
                 }
                 catch { }
