@@ -45,11 +45,11 @@ public static class ModuleRemoval
         // A module counts as installed only when its folder holds module.json; the same file
         // decides success after restart.
         if (!Directory.Exists(module.Dir)
-            || !System.IO.File.Exists(Path.Combine(module.Dir, "module.json")))
+            || !File.Exists(Path.Combine(module.Dir, "module.json")))
             return (null, $"{Cap(module.Title)} на этой машине не установлен — удалять нечего");
 
         var uninstaller = Path.Combine(module.Dir, module.Uninstaller);
-        if (!System.IO.File.Exists(uninstaller))
+        if (!File.Exists(uninstaller))
             return (null, $"Ошибка: у модуля нет деинсталлятора {module.Uninstaller} "
                         + $"(его ставили не установщиком модуля) — удалите папку modules\\{module.Key} вручную по RustDesk");
 
@@ -59,7 +59,7 @@ public static class ModuleRemoval
         if (module.Key == "kkt")
         {
             // A failure here is swallowed so it never blocks the uninstall.
-            try { AppPaths.EnsureDataDirectory(grantUsersWrite: false); System.IO.File.WriteAllText(KktRemovedFlag, DateTime.Now.ToString("s")); }
+            try { AppPaths.EnsureDataDirectory(grantUsersWrite: false); File.WriteAllText(KktRemovedFlag, DateTime.Now.ToString("s")); }
             catch { }
         }
         return (uninstaller, null);
@@ -67,10 +67,10 @@ public static class ModuleRemoval
 
     public static void ClearKktRemovedFlag()
     {
-        try { System.IO.File.Delete(KktRemovedFlag); } catch { }
+        try { File.Delete(KktRemovedFlag); } catch { }
     }
 
-    public static bool KktRemovedByMars => System.IO.File.Exists(KktRemovedFlag);
+    public static bool KktRemovedByMars => File.Exists(KktRemovedFlag);
 
     private static string MarkerPath => Path.Combine(AppPaths.DataDirectory, "module-remove.json");
 
@@ -79,20 +79,20 @@ public static class ModuleRemoval
         try
         {
             AppPaths.EnsureDataDirectory(grantUsersWrite: false);
-            System.IO.File.WriteAllText(MarkerPath, JsonSerializer.Serialize(p));
+            File.WriteAllText(MarkerPath, JsonSerializer.Serialize(p));
         }
         catch (Exception ex) { _log.Warn("Метка удаления модуля не записалась: " + ex.Message); }
     }
 
     public static void ClearMarker()
     {
-        try { System.IO.File.Delete(MarkerPath); } catch { }
+        try { File.Delete(MarkerPath); } catch { }
     }
 
     public static async Task ReportAfterRestartAsync(AgentSheets client)
     {
         Pending? p;
-        try { p = System.IO.File.Exists(MarkerPath) ? JsonSerializer.Deserialize<Pending>(System.IO.File.ReadAllText(MarkerPath)) : null; }
+        try { p = File.Exists(MarkerPath) ? JsonSerializer.Deserialize<Pending>(File.ReadAllText(MarkerPath)) : null; }
         catch { p = null; }
         if (p is null) return;
         // A marker more than an hour old is dropped without reporting.
@@ -100,7 +100,7 @@ public static class ModuleRemoval
 
         // Any stored key other than "scanner" is treated as kkt.
         var module = p.Module == "scanner" ? Scanner : Kkt;
-        var removed = !System.IO.File.Exists(Path.Combine(module.Dir, "module.json"));
+        var removed = !File.Exists(Path.Combine(module.Dir, "module.json"));
         var text = $"{(removed ? $"Удалён {module.Title}. DORVILOR ID работает без него" : $"Ошибка: {module.Title} всё ещё на месте — деинсталлятор не справился (папка занята?)")}";
         _log.Info("Удаление модуля: " + text);
 
