@@ -74,12 +74,12 @@ public static class ModuleRemoval
 
     private static string MarkerPath => Path.Combine(AppPaths.DataDirectory, "module-remove.json");
 
-    private static void SaveMarker(Pending p)
+    private static void SaveMarker(Pending pending)
     {
         try
         {
             AppPaths.EnsureDataDirectory(grantUsersWrite: false);
-            File.WriteAllText(MarkerPath, JsonSerializer.Serialize(p));
+            File.WriteAllText(MarkerPath, JsonSerializer.Serialize(pending));
         }
         catch (Exception ex) { _log.Warn("Метка удаления модуля не записалась: " + ex.Message); }
     }
@@ -91,34 +91,34 @@ public static class ModuleRemoval
 
     public static async Task ReportAfterRestartAsync(AgentSheets client)
     {
-        Pending? p;
-        try { p = File.Exists(MarkerPath) ? JsonSerializer.Deserialize<Pending>(File.ReadAllText(MarkerPath)) : null; }
-        catch { p = null; }
-        if (p is null) return;
+        Pending? pending;
+        try { pending = File.Exists(MarkerPath) ? JsonSerializer.Deserialize<Pending>(File.ReadAllText(MarkerPath)) : null; }
+        catch { pending = null; }
+        if (pending is null) return;
         // A marker more than an hour old is dropped without reporting.
-        if (DateTime.UtcNow - p.StartedUtc > TimeSpan.FromHours(1)) { ClearMarker(); return; }  // давняя метка
+        if (DateTime.UtcNow - pending.StartedUtc > TimeSpan.FromHours(1)) { ClearMarker(); return; }  // давняя метка
 
         // Any stored key other than "scanner" is treated as kkt.
-        var module = p.Module == "scanner" ? Scanner : Kkt;
+        var module = pending.Module == "scanner" ? Scanner : Kkt;
         var removed = !File.Exists(Path.Combine(module.Dir, "module.json"));
         var text = $"{(removed ? $"Удалён {module.Title}. DORVILOR ID работает без него" : $"Ошибка: {module.Title} всё ещё на месте — деинсталлятор не справился (папка занята?)")}";
         _log.Info("Удаление модуля: " + text);
 
-        if (p.Row > 0)
+        if (pending.Row > 0)
         {
-            var back = await client.ReadRangeAsync($"MARS_Commands!B{p.Row}:C{p.Row}");
+            var back = await client.ReadRangeAsync($"MARS_Commands!B{pending.Row}:C{pending.Row}");
             // A failed read keeps the marker, so the report is retried on the next start.
             if (back is null) return;
             // The range starts at column B, so index 0 is the machine name and index 1 is the
             // command in C.
-            var cur = back.FirstOrDefault() is { Count: > 0 } row ? row[0]?.ToString() ?? "" : "";
+            var curMachine = back.FirstOrDefault() is { Count: > 0 } row ? row[0]?.ToString() ?? "" : "";
             var cells = back.FirstOrDefault();
             var curCmd = cells is { Count: > 1 } ? cells[1]?.ToString() ?? "" : "";
             // Column E is written only if the row still names this machine and this command, so a
             // reused row is left alone; a failed write keeps the marker.
-            if (cur.Equals(p.Machine, StringComparison.OrdinalIgnoreCase)
+            if (curMachine.Equals(pending.Machine, StringComparison.OrdinalIgnoreCase)
                 && curCmd.TrimStart().StartsWith(Command, StringComparison.OrdinalIgnoreCase)
-                && !await client.UpdateCellAsync($"MARS_Commands!E{p.Row}",
+                && !await client.UpdateCellAsync($"MARS_Commands!E{pending.Row}",
                     $"{text} ({DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC)"))
                 return;
         }
