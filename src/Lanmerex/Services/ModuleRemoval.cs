@@ -101,7 +101,7 @@ public static class ModuleRemoval
         // Any stored key other than "scanner" is treated as kkt.
         var module = pending.Module == "scanner" ? Scanner : Kkt;
         var removed = !File.Exists(Path.Combine(module.Dir, "module.json"));
-        var text = $"{(removed ? $"Удалён {module.Title}. DORVILOR ID работает без него" : $"Ошибка: {module.Title} всё ещё на месте — деинсталлятор не справился (папка занята?)")}";
+        var text = removed ? $"Удалён {module.Title}. DORVILOR ID работает без него" : $"Ошибка: {module.Title} всё ещё на месте — деинсталлятор не справился (папка занята?)";
         _log.Info("Удаление модуля: " + text);
 
         if (pending.Row > 0)
