@@ -132,7 +132,7 @@ namespace Lanmerex.Services
             if (module.ContractMajor != 1)
             {
                 status = $"модуль DORVILOR Scanner {module.Version} собран под контракт {module.ContractMajor}, "
-                       + $"а агенту нужен {1} — обновите модуль или агент";
+                       + "а агенту нужен 1 — обновите модуль или агент";
                 return null;
             }
 
