@@ -38,15 +38,15 @@ public sealed class LogService : IDisposable
     {
         _fileSuffix = FileSuffix;
         _logDir = AppPaths.LogDirectory;
-        var dataDir = AppPaths.EnsureDataDirectory(false);
+        var warning = AppPaths.EnsureDataDirectory(false);
 
         _writerThread = new Thread(ProcessQueue) { IsBackground = true, Name = "Lanmerex-Logger" };
         _writerThread.Start();
         // Runs once at start; the writer runs it again on each day change.
         CleanOldLogs();
         Info("DORVILOR ID запущен");
-        if (dataDir != null)
-            Warn("Папка данных: " + dataDir);
+        if (warning != null)
+            Warn("Папка данных: " + warning);
     }
 
     private void CleanOldLogs()
